@@ -1,5 +1,5 @@
 using Valrabex.Common;
-using Valrabex.Common.Log;
+using static Valrabex.Common.Log;
 using Valrabex.ServiceLayer.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,0 +1,53 @@
+using System;
+
+namespace Valrabex.Common
+{
+    //------------------------------------------------------------------------------
+    /// <summary>
+    /// Result of a call: succeed, the error text on failure and the object the call hands back.
+    /// A new result has not succeeded until SetSucceed is called.
+    /// </summary>
+    public class FunctionResult
+    {
+        public bool succeed { get; private set; }
+        public string error { get; private set; }
+        public object returnObject { get; private set; }
+
+        public FunctionResult() : this(false) { }
+
+        public FunctionResult(bool succeed)
+        {
+            this.succeed = succeed;
+            error = "";
+        }
+
+        public FunctionResult(Exception ex)
+        {
+            SetFailed(ex);
+        }
+
+        public void SetSucceed()
+        {
+            SetSucceed(null);
+        }
+
+        public void SetSucceed(object returnObject)
+        {
+            succeed = true;
+            error = "";
+            this.returnObject = returnObject;
+        }
+
+        public void SetFailed(string error, object returnObject = null)
+        {
+            succeed = false;
+            this.error = error;
+            this.returnObject = returnObject;
+        }
+
+        public void SetFailed(Exception ex, object returnObject = null)
+        {
+            SetFailed(ex.Message, returnObject);
+        }
+    }
+}
