@@ -54,7 +54,7 @@ namespace Valrabex.AvataxLogic
                     validateShipToOnlyAddresses.RemoveAll(x => x.Country != "US" && x.Country != "CA");
 
                     //Validate the addresses
-                    AddressServiceModel addressModels = null;
+                    AvaTaxClient addressModels = null;
                     foreach (AvataxAddressRequestModel address in validateShipToOnlyAddresses)
                     {
                         // fr is overwritten on each pass, so a failure the user chose to continue

@@ -84,7 +84,7 @@ namespace Valrabex.AvataxLogic
                     SapAddress item = new SapAddress()
                     {
                         AddressName = address["AddressName"].ToString(),
-                        AddressType = address["AddressType"].ToString() == "bo_BillTo" ? SapAddress.AddressTypeEnum.bo_BillTo : SapAddress.AddressTypeEnum.bo_ShipTo,
+                        AddressType = address["AddressType"].ToString() == "bo_BillTo" ? SapAddress.AddressTypeEnum.BillTo : SapAddress.AddressTypeEnum.ShipTo,
                         Street = (address["Street"] == null ? "" : address["Street"].ToString()),
                         Block = (address["Block"] == null ? "" : address["Block"].ToString()),
                         City = (address["City"] == null ? "" : address["City"].ToString()),
@@ -192,7 +192,7 @@ namespace Valrabex.AvataxLogic
                     SapAddress item = new SapAddress()
                     {
                         AddressName = address["AddressName"].ToString(),
-                        AddressType = address["AddressType"].ToString() == "bo_BillTo" ? SapAddress.AddressTypeEnum.bo_BillTo : SapAddress.AddressTypeEnum.bo_ShipTo,
+                        AddressType = address["AddressType"].ToString() == "bo_BillTo" ? SapAddress.AddressTypeEnum.BillTo : SapAddress.AddressTypeEnum.ShipTo,
                         Street = (address["Street"] == null ? "" : address["Street"].ToString()),
                         Block = (address["Block"] == null ? "" : address["Block"].ToString()),
                         City = (address["City"] == null ? "" : address["City"].ToString()),

@@ -5,7 +5,7 @@ using System.Text;
 using SAPbouiCOM;
 using SAPbobsCOM;
 using Valrabex.AvataxLogic.Models;
-using Valrabex.AvataxLogic.Models.Enums;
+using static Valrabex.AvataxLogic.Models.Enums;
 using Valrabex.Common;
 using static Valrabex.AvataxLogic.Error;
 

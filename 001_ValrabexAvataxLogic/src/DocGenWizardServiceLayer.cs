@@ -9,7 +9,7 @@ using System.Xml.Linq;
 using Valrabex.Common;
 using Valrabex.AvataxLogic;
 using Valrabex.AvataxLogic.Models;
-using Valrabex.AvataxLogic.Models.Enums;
+using static Valrabex.AvataxLogic.Models.Enums;
 
 using Avalara.AvaTax.RestClient;
 using Newtonsoft.Json;

@@ -18,6 +18,14 @@ namespace Valrabex.AvataxLogic
         /// </summary>
         private static FunctionResult LogAvaTaxTransaction(Documents doc, string calcMethod, CreateTransactionModel req, TransactionModel resp)
         {
+            return LogAvaTaxTransaction(doc.DocObjectCodeEx, Data.SapGetDocTypeStr(doc.DocObjectCode), calcMethod, req, resp);
+        }
+
+        /// <summary>
+        /// Log Avatax Transaction of a document given by its object code and type name (DI document or form document)
+        /// </summary>
+        internal static FunctionResult LogAvaTaxTransaction(string sapDoc, string sapDocStr, string calcMethod, CreateTransactionModel req, TransactionModel resp)
+        {
             FunctionResult result = new FunctionResult();
             CompanyService oCmpSrvc = null;
             GeneralData oGD = null;
@@ -54,8 +62,8 @@ namespace Valrabex.AvataxLogic
                 oGD.SetProperty("Code", newCode);
                 oGD.SetProperty("U_DocType", req.type.ToString());
                 oGD.SetProperty("U_CustCode", req.customerCode);
-                oGD.SetProperty("U_SAPDoc", doc.DocObjectCodeEx);
-                oGD.SetProperty("U_SAPDocStr", Data.SapGetDocTypeStr(doc.DocObjectCode));
+                oGD.SetProperty("U_SAPDoc", sapDoc);
+                oGD.SetProperty("U_SAPDocStr", sapDocStr);
                 oGD.SetProperty("U_ExempNo", req.exemptionNo ?? "");
                 oGD.SetProperty("U_VATID", req.businessIdentificationNo);
                 oGD.SetProperty("U_CusUsTy", req.customerUsageType ?? "");

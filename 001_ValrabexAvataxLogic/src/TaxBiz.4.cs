@@ -3,7 +3,6 @@ using System.Linq;
 using Avalara.AvaTax.RestClient;
 using Valrabex.Common;
 using Valrabex.AvataxLogic.Models;
-using Valrabex.ServiceLayer.Models.Core;
 
 namespace Valrabex.AvataxLogic
 {

@@ -8,9 +8,6 @@ using Valrabex.AvataxLogic.Models;
 using Valrabex.Common;
 using Avalara.AvaTax.RestClient;
 using SAPbobsCOM;
-using AddressModel = Valrabex.AvataxLogic.Models.AddressModel;
-using BatchStatus = Avalara.AvaTax.RestClient.BatchStatus;
-using PaymentStatus = Avalara.AvaTax.RestClient.PaymentStatus;
 using sapDocuments = SAPbobsCOM.Documents;
 
 namespace Valrabex.AvataxLogic

@@ -276,7 +276,7 @@ namespace Valrabex.AvataxLogic {
                     return fr;
                 }
                 Globals.SBOApplication.StatusBar.SetText("Verifying calculated tax. Wait a few seconds", BoMessageTime.bmt_Medium, BoStatusBarMessageType.smt_Warning);
-                fr = VisualBiz.TaxCalculate(sapDoc, false, form);
+                fr = VisualBiz.TaxCalculate(sapDoc, false, form, 0, false);
                 if (!fr.succeed) return fr;
                 var tcm = fr.returnObject as TaxCalculationModel;
                 if (tcm.Response != null) {
@@ -285,7 +285,7 @@ namespace Valrabex.AvataxLogic {
                     // rounding.
                     if (Math.Abs(sapDoc.Taxes.Sum(x => x.ExtTaxSum)).IsApproximatelyEqualTo(Math.Abs(Convert.ToDouble(tcm.Response.totalTax)))) {
                         Globals.SBOApplication.StatusBar.SetText($"Calculated tax in the document is ok: {tcm.Response.totalTax}", BoMessageTime.bmt_Medium, BoStatusBarMessageType.smt_Warning);
-                        fr = VisualBiz.TaxResponseSetToForm(form, tcm);
+                        fr = VisualBiz.VisualFormSetTaxToSapDocument(form, sapDoc, tcm, true);
                     } else {  //Not equal, warning
                         Error.Logger.Info($"Calculated tax differs");
                         Error.Logger.Info($"Avalara result {Convert.ToDouble(tcm.Response.totalTax)}");

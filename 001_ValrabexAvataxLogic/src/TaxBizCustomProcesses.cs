@@ -1,5 +1,5 @@
 using Valrabex.AvataxLogic.Models;
-using Valrabex.AvataxLogic.Models.Enums;
+using static Valrabex.AvataxLogic.Models.Enums;
 using Valrabex.Common;
 using SAPbobsCOM;
 using System;
@@ -216,13 +216,13 @@ namespace Valrabex.AvataxLogic
                                 if (!result.succeed)
                                     return result;
 
-                                address = result.returnObject as SapAddress;
-                                if (AvataxSettings.RetailDeliveryFeeColoradoEnabled && address.State.ToUpper() == "CO")
+                                var branchAddress = result.returnObject as Avalara.AvaTax.RestClient.AddressLocationInfo;
+                                if (AvataxSettings.RetailDeliveryFeeColoradoEnabled && branchAddress.region.ToUpper() == "CO")
                                 {
                                     retVal = true;
                                     retState = "Colorado";
                                 }
-                                if (AvataxSettings.RetailDeliveryFeeMinnesotaEnabled && address.State.ToUpper() == "MN")
+                                if (AvataxSettings.RetailDeliveryFeeMinnesotaEnabled && branchAddress.region.ToUpper() == "MN")
                                 {
                                     retVal = true;
                                     retState = "Minnesota";

@@ -1,4 +1,3 @@
-using Valrabex.TaxBoxSettings;
 using Avalara.AvaTax.RestClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -8,10 +7,8 @@ using System.Threading.Tasks;
 using Valrabex.Common;
 using Valrabex.AvataxLogic.Models;
 using System.Collections.Generic;
-using Valrabex.Helper;
 using Valrabex.ServiceLayer;
 using System.Linq;
-using Solrivo.DIConfiguration;
 
 namespace Valrabex.AvataxLogic
 {
@@ -495,7 +492,7 @@ namespace Valrabex.AvataxLogic
 
             try
             {
-                if (AvataxSettings.RetailDeliveryFeeMode != DeliveryFeeMode.Disabled)
+                if (AvataxSettings.RetailDeliveryFeeMode != Models.Enums.RetailDeliveryFeeModeType.Inactive)
                 {
                     fr = await TaxBizServiceLayerCustomProcesses.RetailDeliveryFee(docJson, businessPartner, noPrompt);
                     if (!fr.succeed) return fr;

@@ -73,7 +73,7 @@ namespace Valrabex.AvataxLogic
                 // returned as succeeded.
                 if (!fr.succeed)
                 {
-                    var msg = "Error saving tax request and response log. " + Common.Log.SanitizeForLog(fr.error);
+                    var msg = "Error saving tax request and response log. " + Valrabex.Common.Log.SanitizeForLog(fr.error);
                     Globals.LogWarning(msg, true);
                     if (Globals.SBOApplication != null) Globals.SBOApplication.StatusBar.SetText("Error saving tax request and response log. " + fr.error, SAPbouiCOM.BoMessageTime.bmt_Short, SAPbouiCOM.BoStatusBarMessageType.smt_Error);
                 }

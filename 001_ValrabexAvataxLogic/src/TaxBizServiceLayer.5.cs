@@ -360,9 +360,9 @@ namespace Valrabex.AvataxLogic
                                             // the line's CardCode is cached. If none matches, the
                                             // lookup below has no entry for this code.
                                             if (!Cache.cachedShipTos.ContainsKey(line["ShipToCode"].ToString()))
-                                                if (bp.BPAddresses.Where(x => x.ShipToCode == ((String)line["ShipToCode"])
+                                                if (bp.BPAddresses.Where(x => x.AddressName == ((String)line["ShipToCode"])
                                                     && x.CardCode == ((String)line["CardCode"])).Count() > 0)
-                                                    Cache.cachedShipTos.Add(line["ShipToCode"].ToString(), bp.BPAddresses.Where(x => x.ShipToCode == ((String)line["ShipToCode"]) && x.CardCode == ((String)line["CardCode"])).FirstOrDefault());
+                                                    Cache.cachedShipTos.Add(line["ShipToCode"].ToString(), bp.BPAddresses.Where(x => x.AddressName == ((String)line["ShipToCode"]) && x.CardCode == ((String)line["CardCode"])).FirstOrDefault());
 
                                             var sapAddress = Cache.cachedShipTos[line["ShipToCode"].ToString()];
                                             reqLine.addresses.shipTo = sapAddress.ToAddressLocation();

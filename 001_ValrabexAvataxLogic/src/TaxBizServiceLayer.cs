@@ -9,7 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
-using static Valrabex.AvataxLogic.Models;
+using Valrabex.AvataxLogic.Models;
+using Valrabex.ServiceLayer;
 
 namespace Valrabex.AvataxLogic
 {

@@ -1,5 +1,5 @@
 using Valrabex.AvataxLogic.Models;
-using Valrabex.AvataxLogic.Models.Enums;
+using static Valrabex.AvataxLogic.Models.Enums;
 using Valrabex.Common;
 using Avalara.AvaTax.RestClient;
 using Newtonsoft.Json.Linq;

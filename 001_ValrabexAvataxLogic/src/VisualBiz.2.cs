@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SAPbouiCOM;
-using Valrabex.Avatax;
 using Avalara.AvaTax.RestClient;
 using Valrabex.AvataxLogic.Models;
 using SAPbobsCOM;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valrabex.Common;
-using Valrabex.ServiceLayerData;
 
 namespace Valrabex.AvataxLogic
 {
@@ -716,9 +715,9 @@ namespace Valrabex.AvataxLogic
                         fr.SetFailed($"Avatax service error. {ex.error.error.message}", taxCalc);
                     }
                     Globals.LogError("Avatax error", ex, false);
-                    Valrabex.Error.Logger.Info("ErrorCode: " + ex.error.error.code.ToString());
-                    Valrabex.Error.Logger.Info("ErrorMsg :" + ex.error.error.message);
-                    Valrabex.Error.Logger.Info(transactionRequest.ToString());
+                    Error.Logger.Info("ErrorCode: " + ex.error.error.code.ToString());
+                    Error.Logger.Info("ErrorMsg :" + ex.error.error.message);
+                    Error.Logger.Info(transactionRequest.ToString());
                     return fr;
                 }
 

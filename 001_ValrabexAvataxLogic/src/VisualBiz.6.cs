@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Valrabex.AvataxLogic
 {
-    public class VisualBiz
+    public partial class VisualBiz
     {
         private static FunctionResult TaxRequestLoadBodyLines(ref CreateTransactionModel req, Form form, SapDocument sapDoc, bool cancelInvoice)
         {

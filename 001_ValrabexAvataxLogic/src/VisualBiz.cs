@@ -221,7 +221,7 @@ namespace Valrabex.AvataxLogic
                 return result;
             }
         }
-        static FunctionResult VisualFormSetTaxToSapDocument(Form form, SapDocument sapDoc, TaxCalculationModel tax, bool isPreview)
+        internal static FunctionResult VisualFormSetTaxToSapDocument(Form form, SapDocument sapDoc, TaxCalculationModel tax, bool isPreview)
         {
             FunctionResult result = new FunctionResult();
             try

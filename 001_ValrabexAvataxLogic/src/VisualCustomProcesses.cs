@@ -163,13 +163,13 @@ namespace Valrabex.AvataxLogic
                             if (!result.succeed)
                                 return result;
 
-                            address = result.returnObject as SapAddress;
-                            if (AvataxSettings.RetailDeliveryFeeColoradoEnabled && address.State.ToUpper() == "CO")
+                            var branchAddress = result.returnObject as Avalara.AvaTax.RestClient.AddressLocationInfo;
+                            if (AvataxSettings.RetailDeliveryFeeColoradoEnabled && branchAddress.region.ToUpper() == "CO")
                             {
                                 result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
                                 return result;
                             }
-                            if (AvataxSettings.RetailDeliveryFeeMinnesotaEnabled && address.State.ToUpper() == "MN")
+                            if (AvataxSettings.RetailDeliveryFeeMinnesotaEnabled && branchAddress.region.ToUpper() == "MN")
                             {
                                 result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
                                 return result;

@@ -40,7 +40,7 @@ namespace Valrabex.AvataxLogic.Biz
 
             // Settings are attached only to error and start-up events; tax calculation events
             // carry the transaction data instead.
-            if (evType == EventType.Error || evType == EventType.InitializeAddon)
+            if (evType == EventType.Error || evType == EventType.AppInit)
             {   //nếu lỗi hoặc khởi tạo plugin
                 JObject jObject = new JObject();   //tạo đối tượng json
                 // Only public static properties of AvataxSettings are read, and properties whose
@@ -72,7 +72,7 @@ namespace Valrabex.AvataxLogic.Biz
             {
                 if (Globals.EventsReport)
                 {   //nếu bật report sự kiện
-                    EventModel _event = GetEvent(EventType.InitializeAddon);    //lấy mô hình sự kiện thông qua phương thức get event đã tạo với loại sự kiện là khởi tạo plugin
+                    EventModel _event = GetEvent(EventType.AppInit);    //lấy mô hình sự kiện thông qua phương thức get event đã tạo với loại sự kiện là khởi tạo plugin
                     Event.PostEvent(_event);    //gửi sự kiện
                 }
             }
