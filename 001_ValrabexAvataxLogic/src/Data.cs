@@ -1020,7 +1020,7 @@ namespace Valrabex.AvataxLogic
             {
                 rds = Globals.SBOCompany.GetBusinessObject(BoObjectTypes.BoRecordset) as Recordset;
 
-                string sql = String.Format(Globals.dbRes.GetString("BpDefaultShipToAddressGet"), cardCode.Replace("'", "''"));
+                string sql = String.Format(Globals.dbRes.GetString("BPGetDefaultShipToAddress"), cardCode.Replace("'", "''"));
 
                 rds.DoQuery(sql);
                 if (rds.RecordCount < 1)

@@ -91,6 +91,13 @@ namespace Valrabex.AvataxLogic
                         FH_ServiceLayerSettings.ItemEvent(formUID, ref itemEvent, out bubbleEvent);
                     }
                     break;
+                    case "3007":        //Freight window, opened by item "91" of a sales form
+                        if (itemEvent.EventType == BoEventTypes.et_FORM_LOAD && !itemEvent.BeforeAction)
+                        {
+                            Globals.FreightForm = Globals.SBOApplication.Forms.Item(formUID);
+                            if (Globals.FreightWindowHide) Globals.FreightForm.Visible = false;
+                        }
+                        break;
                 }
             }
             catch (Exception ex)

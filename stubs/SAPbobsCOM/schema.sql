@@ -162,3 +162,21 @@ BEGIN
             PRIMARY KEY ("DocEntry", "LineNum"))', p || '21');
     END LOOP;
 END $$;
+
+-- Distribution rules of freights, states, tax lookups, dimensions, user groups and their permissions.
+ALTER TABLE "OEXD" ADD COLUMN "OcrCode" varchar(8), ADD COLUMN "OcrCode2" varchar(8), ADD COLUMN "OcrCode3" varchar(8), ADD COLUMN "OcrCode4" varchar(8), ADD COLUMN "OcrCode5" varchar(8);
+CREATE TABLE "OCST" ("Code" varchar(3) NOT NULL, "Country" varchar(3) NOT NULL, "Name" varchar(100), PRIMARY KEY ("Code", "Country"));
+CREATE TABLE "OVTG" ("Code" varchar(8) PRIMARY KEY, "Name" varchar(100), "Rate" numeric(19,6));
+CREATE TABLE "ODIM" ("DimCode" integer PRIMARY KEY, "DimName" varchar(100), "DimDesc" varchar(100), "DimActive" varchar(1) DEFAULT 'Y');
+CREATE TABLE "OCQG" ("GroupCode" integer PRIMARY KEY, "GroupName" varchar(100));
+CREATE TABLE "OSTT" ("AbsId" integer PRIMARY KEY, "Name" varchar(100));
+CREATE TABLE "OSTA" ("Code" varchar(8) NOT NULL, "Type" integer NOT NULL, "Name" varchar(100), "Rate" numeric(19,6), PRIMARY KEY ("Code", "Type"));
+CREATE TABLE "STC1" ("STCCode" varchar(8) NOT NULL, "STACode" varchar(8) NOT NULL, "STAType" integer NOT NULL, "Line_ID" integer, PRIMARY KEY ("STCCode", "STACode", "STAType"));
+CREATE TABLE "OUGR" ("GroupId" integer PRIMARY KEY, "GroupName" varchar(100));
+CREATE TABLE "USR7" ("UserId" integer NOT NULL, "GroupId" integer NOT NULL, PRIMARY KEY ("UserId", "GroupId"));
+CREATE TABLE "UGR3" ("GroupId" integer NOT NULL, "PermId" varchar(20) NOT NULL, "Permission" varchar(1), PRIMARY KEY ("GroupId", "PermId"));
+
+-- Tables of the third-party ShipVia add-on that the add-on's queries read (off unless its settings enable it).
+CREATE TABLE "@LBSIS_PARAMS" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Add_Freight" varchar(1) DEFAULT 'N', "U_Add_HandChg" varchar(1) DEFAULT 'N', "U_GFB" varchar(3));
+CREATE TABLE "@LBSIS_EXPCHG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Key" integer NOT NULL, "U_ExpCode" varchar(20), "U_ExpCharge" numeric(19,6));
+CREATE PROCEDURE "LBSIS_RETURN_HANDLING"(p_docnum integer, p_objtype varchar, p_key integer) LANGUAGE plpgsql AS $$ BEGIN NULL; END $$;

@@ -155,6 +155,7 @@ namespace SAPbouiCOM
             if (int.TryParse(Attr(x, "to_pane"), out v)) item.ToPane = v;
             if (Attr(x, "visible") != "") item.Visible = Attr(x, "visible") != "0";
             if (Attr(x, "enabled") != "") item.Enabled = Attr(x, "enabled") != "0";
+            if (Attr(x, "AffectsFormMode") != "") item.AffectsFormMode = Attr(x, "AffectsFormMode") != "0";
             if (Attr(x, "linkto") != "" || x.GetAttributeNode("linkto") != null) item.LinkTo = Attr(x, "linkto");
             if (Attr(x, "description") != "") item.Description = Attr(x, "description");
 

@@ -93,7 +93,7 @@ namespace SAPbouiCOM
 
         public virtual void ItemChanged(Item item)
         {
-            if (form.Mode == BoFormMode.fm_OK_MODE && (item.BoundTable != null || item.BoundUserSource != null))
+            if (form.Mode == BoFormMode.fm_OK_MODE && item.AffectsFormMode && (item.BoundTable != null || item.BoundUserSource != null))
                 form.SetModeQuietly(BoFormMode.fm_UPDATE_MODE);
         }
 

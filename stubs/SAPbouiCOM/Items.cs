@@ -93,6 +93,8 @@ namespace SAPbouiCOM
         public int Height { get; set; } = 14;
         public string LinkTo { get; set; } = "";
         public bool Enabled { get; set; } = true;
+        /// <summary>A change of the item's value turns an OK-mode form to update mode.</summary>
+        public bool AffectsFormMode { get; set; } = true;
         public bool Visible { get; set; } = true;
         public int BackColor { get; set; } = -1;
         public int FromPane { get; set; }

@@ -430,5 +430,17 @@ namespace Valrabex.AvataxLogic.res.db {
                 return ResourceManager.GetString("WhseAddressGet", resourceCulture);
             }
         }
+        
+        internal static string BpGetAddressStates {
+            get {
+                return ResourceManager.GetString("BpGetAddressStates", resourceCulture);
+            }
+        }
+        
+        internal static string CertCaptureGetSetting {
+            get {
+                return ResourceManager.GetString("CertCaptureGetSetting", resourceCulture);
+            }
+        }
     }
 }
