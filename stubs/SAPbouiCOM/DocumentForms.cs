@@ -651,6 +651,11 @@ namespace SAPbouiCOM
                 return false;
             }
             App.StatusBar.SetText("Operation completed successfully", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
+            // While the after-event runs, the form holds the keys of the document just added.
+            var added = App.Db.Select(kind.Header, Db.Where("DocEntry", docEntry));
+            SetIf(Header, "DocEntry", docEntry.ToString(CultureInfo.InvariantCulture));
+            if (added.Count > 0)
+                SetIf(Header, "DocNum", added[0]["DocNum"]);
             App.RaiseFormData(form, BoEventTypes.et_FORM_DATA_ADD, false, true, DocumentForms.ObjectKey(docEntry), kind.ObjCode);
             if (App.Forms.Exists(form.UniqueID))
                 Reload(docEntry);

@@ -125,6 +125,41 @@ namespace SAPbouiCOM
             else if (item.UniqueID == "1" && form.BusinessObjectType != "" && form.DataSources.DBDataSources.Count > 0
                 && (form.Mode == BoFormMode.fm_UPDATE_MODE || form.Mode == BoFormMode.fm_ADD_MODE))
                 return SaveRecord();
+            else if (item.UniqueID == "1" && form.BusinessObjectType != "" && form.DataSources.DBDataSources.Count > 0
+                && form.Mode == BoFormMode.fm_FIND_MODE)
+                return FindRecord();
+            return true;
+        }
+
+        /// <summary>
+        /// "1" in find mode on a form of a user-defined object: loads the first record matching the
+        /// values typed into record 0 of its first DB data source and raises et_FORM_DATA_LOAD.
+        /// </summary>
+        private bool FindRecord()
+        {
+            var app = form.Application;
+            var ds = form.DataSources.DBDataSources.Item(0);
+            var conditions = new Conditions();
+            if (ds.Size > 0)
+                foreach (var f in ds.FieldList)
+                    if (ds.GetValue(f.Name, 0).Trim() != "" && !(f.Numeric && ds.GetValue(f.Name, 0) == "0"))
+                    {
+                        var c = conditions.Add();
+                        c.Alias = f.Name;
+                        c.CondVal = ds.GetValue(f.Name, 0).Trim();
+                    }
+            ds.Query(conditions);
+            if (ds.Size == 0)
+            {
+                app.StatusBar.SetText("No matching records found", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Error);
+                return false;
+            }
+            string key = "<?xml version=\"1.0\" encoding=\"UTF-16\" ?><" + form.BusinessObjectType + "Params><Code>"
+                + System.Security.SecurityElement.Escape(ds.GetValue("Code", 0)) + "</Code></" + form.BusinessObjectType + "Params>";
+            if (!app.RaiseFormData(form, BoEventTypes.et_FORM_DATA_LOAD, true, true, key, form.BusinessObjectType))
+                return false;
+            form.SetModeQuietly(BoFormMode.fm_OK_MODE);
+            app.RaiseFormData(form, BoEventTypes.et_FORM_DATA_LOAD, false, true, key, form.BusinessObjectType);
             return true;
         }
 

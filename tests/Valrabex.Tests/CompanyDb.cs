@@ -26,7 +26,7 @@ namespace Valrabex.Tests
         /// <summary>Creates the database and returns the connection string the ERP passes to the add-on.</summary>
         public static string Create(string name, params string[] extraSql)
         {
-            Psql("postgres", "-c", "DROP DATABASE IF EXISTS \"" + name + "\"");
+            Psql("postgres", "-c", "DROP DATABASE IF EXISTS \"" + name + "\" WITH (FORCE)");
             Psql("postgres", "-c", "CREATE DATABASE \"" + name + "\"");
             Psql(name, "-f", Path.Combine(Root, "stubs", "SAPbobsCOM", "schema.sql"),
                 "-f", Path.Combine(Root, "001_ValrabexAvataxLogic", "src", "res", "db", "ValrabexTables.sql"),

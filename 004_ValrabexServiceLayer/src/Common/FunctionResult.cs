@@ -5,7 +5,8 @@ namespace Valrabex.Common
     //------------------------------------------------------------------------------
     /// <summary>
     /// Result of a call: succeed, the error text on failure and the object the call hands back.
-    /// A new result has not succeeded until SetSucceed is called.
+    /// A new result stands as succeeded until SetFailed is called; the callers rely on it
+    /// (e.g. a step that has nothing to do returns the result as created).
     /// </summary>
     public class FunctionResult
     {
@@ -13,7 +14,7 @@ namespace Valrabex.Common
         public string error { get; private set; }
         public object returnObject { get; private set; }
 
-        public FunctionResult() : this(false) { }
+        public FunctionResult() : this(true) { }
 
         public FunctionResult(bool succeed)
         {
