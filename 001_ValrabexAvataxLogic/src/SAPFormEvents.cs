@@ -521,6 +521,28 @@ namespace Valrabex.AvataxLogic
                        if (itemEvent.BeforeAction) 
                             AddButtonExternalTax(formUID, ref itemEvent, ref bubbleEvent);
                         break;
+                    // The add-on's own buttons (SysSalesDocElements) act after the press.
+                    case "btnCalcTax":
+                        if (!itemEvent.BeforeAction)
+                        {
+                            Form form = Globals.SBOApplication.Forms.Item(formUID);
+                            if (AvataxSettings.AvataxMode == AvataxSettings.AvataxModeType.ExternalTax)
+                                TaxBiz.CalculateForDocument(form, false, false);
+                            else
+                                VisualBiz.VisualFormTaxCalculateAndSet(form, false, SapReadFormFunctions.FormDocIsCancellation(form), false, false);
+                        }
+                        break;
+                    case "btnPrevTax":
+                        if (!itemEvent.BeforeAction)
+                        {
+                            Form form = Globals.SBOApplication.Forms.Item(formUID);
+                            VisualBiz.PreviewFormTaxCalculate(form, SapReadFormFunctions.FormDocIsCancellation(form), false);
+                        }
+                        break;
+                    case "AisValAdd":
+                        if (!itemEvent.BeforeAction)
+                            AddressValidation.InvokeAvalaraVerifyAddressAIS(Globals.SBOApplication.Forms.Item(formUID));
+                        break;
                 }
             }
             catch (Exception ex)

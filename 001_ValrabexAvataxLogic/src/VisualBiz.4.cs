@@ -225,12 +225,12 @@ namespace Valrabex.AvataxLogic
 
                 }
 
-                // Any mode other than Item or ExternalTax leaves the code empty when it is passed
-                // to IsAvataxTaxable.
+                // ExternalTax mode uses its own tax code; Item and Freight modes the Avatax tax code
+                // (as Data.AvalaraTaxCodeGet and the request lines do).
                 String taxCode = "";
                 switch (AvataxSettings.AvataxMode)
                 {
-                    case AvataxSettings.AvataxModeType.Item:
+                    default:
                         taxCode = AvataxSettings.AvataxTaxCode;
                         break;
 

@@ -12,7 +12,8 @@ namespace HostRun
     /// happened. Usage: HostRun.exe "Server=...;CompanyDB=...;DbUserName=...;DbPassword=..." script.txt
     /// Lines: open FORMTYPE [DOCENTRY] | draft DOCENTRY | set ITEM VALUE | line ROW COL=VALUE ... |
     /// choose ITEM CFL CARDCODE | click ITEM | menu UID | answer BUTTON | show ITEM ... |
-    /// query SQL | appevent shutdown | # comment
+    /// udf (act on the user-fields side form) | back (act on the document form again) |
+    /// query SQL | appevent shutdown | # comment. Actions go to the active form unless udf/back chose one.
     /// </summary>
     public static class Program
     {
@@ -21,6 +22,7 @@ namespace HostRun
             Application app = Valrabex.AvataxAddon.Program.Start(args[0]);
             Host host = app.Host;
             int seen = Print(app, 0);
+            Form chosen = null, main = null;
             foreach (string raw in File.ReadAllLines(args[1]))
             {
                 string line = raw.Trim();
@@ -31,22 +33,25 @@ namespace HostRun
                 string[] p = rest.Split(' ');
                 try
                 {
+                    Func<Form> form = () => chosen ?? app.Forms.ActiveForm;
                     switch (w[0])
                     {
-                        case "open": host.OpenForm(p[0], p.Length > 1 ? int.Parse(p[1]) : 0); break;
-                        case "draft": host.OpenDraft(int.Parse(p[0])); break;
-                        case "set": host.SetValue(app.Forms.ActiveForm, p[0], rest.Substring(p[0].Length + 1)); break;
+                        case "open": chosen = null; host.OpenForm(p[0], p.Length > 1 ? int.Parse(p[1]) : 0); break;
+                        case "draft": chosen = null; host.OpenDraft(int.Parse(p[0])); break;
+                        case "udf": main = form(); chosen = host.OpenUserFieldsForm(main); break;
+                        case "back": chosen = main; break;
+                        case "set": host.SetValue(form(), p[0], rest.Substring(p[0].Length + 1)); break;
                         case "line":
-                            host.FillRow(app.Forms.ActiveForm, "38", int.Parse(p[0]),
+                            host.FillRow(form(), "38", int.Parse(p[0]),
                                 p.Skip(1).Select(c => c.Split('=')).Select(c => new KeyValuePair<string, string>(c[0], c[1])));
                             break;
-                        case "choose": host.ChooseFromList(app.Forms.ActiveForm, p[0], p[1], p[2]); break;
-                        case "click": host.Click(app.Forms.ActiveForm, p[0]); break;
+                        case "choose": host.ChooseFromList(form(), p[0], p[1], p[2]); break;
+                        case "click": host.Click(form(), p[0]); break;
                         case "menu": host.ClickMenu(p[0]); break;
                         case "answer": host.QueueMessageBoxAnswer(int.Parse(p[0])); break;
                         case "show":
                             foreach (string item in p)
-                                Console.WriteLine("  " + item + " = " + host.GetValue(app.Forms.ActiveForm, item));
+                                Console.WriteLine("  " + item + " = " + host.GetValue(form(), item));
                             break;
                         case "query": Query(app, rest); break;
                         case "appevent": host.RaiseAppEvent(BoAppEventTypes.aet_ShutDown); break;

@@ -37,6 +37,15 @@ namespace SAPbouiCOM
             return DocumentForms.OpenUserFields(documentForm);
         }
 
+        /// <summary>
+        /// Opens an ERP address form: "62" (first address of a partner), "134" (partner master,
+        /// its addresses) or "13000000" (warehouse master) for a card or warehouse code.
+        /// </summary>
+        public Form OpenAddressForm(string formType, string code)
+        {
+            return AddressForms.Open(app, formType, code);
+        }
+
         /// <summary>Types a value into an edit text or picks a value of a combo box (et_VALIDATE / et_COMBO_SELECT).</summary>
         public void SetValue(Form form, string itemUID, string value)
         {
