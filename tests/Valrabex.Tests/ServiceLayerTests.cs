@@ -1,4 +1,6 @@
 using Newtonsoft.Json.Linq;
+using ServiceLayerStandIn;
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Valrabex.ServiceLayer;
@@ -9,106 +11,64 @@ namespace Valrabex.Tests
 {
     public class ServiceLayerTests
     {
-        private const string ErrorBody = "{\"error\":{\"code\":-2028,\"message\":{\"lang\":\"en-us\",\"value\":\"No matching records found\"}}}";
+        private static readonly Lazy<string> Company = new Lazy<string>(() => CompanyDb.Create("vx_sl_client"));
 
-        private static LoginReq Login()
+        private static LoginReq Login(string password = "valrabex")
         {
-            return new LoginReq { CompanyDB = "SBODEMOUS", UserName = "manager", Password = "pwd" };
+            return new LoginReq { CompanyDB = "vx_sl_client", UserName = "manager", Password = password };
         }
 
-        private static (int, string, string) LoginAnswer(string sessionId, int timeout)
+        private static async Task<(ServiceLayerSettingsModel, SessionData)> Session(ServiceLayerServer server)
         {
-            return (200, "{\"odata.metadata\":\"x\",\"SessionId\":\"" + sessionId + "\",\"Version\":\"1000\",\"SessionTimeout\":" + timeout + "}", "ROUTEID=.node2; path=/b1s");
-        }
-
-        [Fact]
-        public async Task Login_parses_the_session_and_route_and_later_calls_send_them()
-        {
-            using (var server = new TestListener())
-            {
-                var settings = new ServiceLayerSettingsModel { URI = server.BaseUri };
-                server.Answer = r => r.Path.EndsWith("/Login") ? LoginAnswer("S1", 30) : (200, "{\"value\":[]}", null);
-
-                var fr = await Methods.Login(settings, Login());
-                Assert.True(fr.succeed, fr.error);
-                var session = (SessionData)fr.returnObject;
-                Assert.Equal("S1", session.SessionId);
-                Assert.Equal("ROUTEID=.node2", session.RouteId);
-                Assert.Equal("SBODEMOUS", (string)JObject.Parse(server.Requests[0].Body)["CompanyDB"]);
-
-                await Methods.Get(settings, session, "Items");
-                Assert.Equal("/b1s/v1/Items", server.Requests[1].Path);
-                Assert.Equal("B1SESSION=S1; ROUTEID=.node2", server.Requests[1].Cookie);
-            }
+            var settings = new ServiceLayerSettingsModel { URI = server.BaseUri.ToString() };
+            return (settings, (SessionData)(await Methods.Login(settings, Login())).returnObject);
         }
 
         [Fact]
-        public async Task Login_reports_the_refusal()
+        public async Task Login_parses_the_session_and_route_that_later_calls_send_or_reports_the_refusal()
         {
-            using (var server = new TestListener())
+            using (var server = ServiceLayerServer.Start(50020, Company.Value))
             {
-                server.Answer = r => (401, ErrorBody, null);
-                var fr = await Methods.Login(new ServiceLayerSettingsModel { URI = server.BaseUri }, Login());
-                Assert.False(fr.succeed);
-                Assert.Contains("Unauthorized", fr.error);
+                var (settings, session) = await Session(server);
+                Assert.Equal("B1SESSION=" + session.SessionId + "; ROUTEID=.node1", session.Cookie);
+                Assert.True((await Methods.Get(settings, session, "Items('I001')")).succeed);
+                Assert.Contains("Unauthorized", (await Methods.Login(settings, Login("wrong"))).error);
             }
         }
 
         [Fact]
         public async Task Get_Patch_Post_Delete_report_success_and_the_service_layer_message()
         {
-            using (var server = new TestListener())
+            using (var server = ServiceLayerServer.Start(50021, Company.Value))
             {
-                var settings = new ServiceLayerSettingsModel { URI = server.BaseUri };
-                var session = new SessionData { SessionId = "S1", Settings = settings };
-                server.Answer = r => r.Path.Contains("Orders(99)") ? (404, ErrorBody, (string)null) : (200, "{\"DocEntry\":5}", null);
+                var (settings, session) = await Session(server);
+                var post = await Methods.Post(settings, session, "Orders", "{\"CardCode\":\"C20000\",\"DocumentLines\":[{\"ItemCode\":\"I001\",\"Quantity\":1}]}");
+                string order = "Orders(" + JObject.Parse((string)post.returnObject)["DocEntry"] + ")";
+                Assert.True((await Methods.Patch(settings, session, order, "{\"Comments\":\"x\"}")).succeed);
+                Assert.Equal("x", (string)JObject.Parse((string)(await Methods.Get(settings, session, order)).returnObject)["Comments"]);
+                Assert.True((await Methods.Delete(settings, session, order)).succeed);
 
-                var get = await Methods.Get(settings, session, "Orders(5)");
-                Assert.True(get.succeed);
-                Assert.Equal("{\"DocEntry\":5}", get.returnObject);
-                Assert.True((await Methods.Patch(settings, session, "Orders(5)", "{\"Comments\":\"x\"}")).succeed);
-                Assert.True((await Methods.Post(settings, session, "Orders", "{}")).succeed);
-                Assert.True((await Methods.Delete(settings, session, "Orders(5)")).succeed);
-                Assert.Equal(new[] { "GET", "PATCH", "POST", "DELETE" }, server.Requests.ConvertAll(r => r.Method).ToArray());
-                Assert.Equal("{\"Comments\":\"x\"}", server.Requests[1].Body);
-
-                Assert.Equal("Service Layer: No matching records found", (await Methods.Get(settings, session, "Orders(99)")).error);
-                Assert.Equal("Service Layer: No matching records found", (await Methods.Patch(settings, session, "Orders(99)", "{}")).error);
-                Assert.Equal("Service Layer: No matching records found", (await Methods.Delete(settings, session, "Orders(99)")).error);
-                var post = await Methods.Post(settings, session, "Orders(99)", "{}");
-                Assert.False(post.succeed);
-                Assert.Contains("No matching records found", post.error);
+                string missing = "Service Layer: No matching records found (" + order + ")";
+                Assert.Equal(missing, (await Methods.Get(settings, session, order)).error);
+                Assert.Equal(missing, (await Methods.Patch(settings, session, order, "{}")).error);
+                Assert.Equal(missing, (await Methods.Delete(settings, session, order)).error);
+                Assert.Contains("No matching records found", (await Methods.Post(settings, session, order + "/Close", "")).error);
             }
         }
 
         [Fact]
         public async Task GetConnection_keeps_a_live_session_and_logs_in_again_when_it_expired_or_answers_301()
         {
-            using (var server = new TestListener())
+            using (var server = ServiceLayerServer.Start(50022, Company.Value))
             {
-                var settings = new ServiceLayerSettingsModel { URI = server.BaseUri };
-                bool expired = false;
-                server.Answer = r =>
-                {
-                    if (r.Path.EndsWith("/Login")) return LoginAnswer("NEW", 30);
-                    if (expired) return (401, "{\"error\":{\"code\":301,\"message\":{\"value\":\"Invalid session.\"}}}", null);
-                    return (204, "", null);
-                };
+                var (settings, live) = await Session(server);
+                Assert.Same(live, (await Methods.GetConnection(settings, live, Login())).returnObject);
 
-                var live = new SessionData { SessionId = "OLD", Settings = settings };
-                var fr = await Methods.GetConnection(settings, live, Login());
-                Assert.Same(live, fr.returnObject);
-                Assert.EndsWith("/CompanyService_GetPathAdmin", server.Requests[0].Path);
+                var unknown = new SessionData { SessionId = "OLD" };
+                Assert.NotEqual("OLD", ((SessionData)(await Methods.GetConnection(settings, unknown, Login())).returnObject).SessionId);
 
-                expired = true;
-                fr = await Methods.GetConnection(settings, live, Login());
-                Assert.Equal("NEW", ((SessionData)fr.returnObject).SessionId);
-
-                var timedOut = new SessionData { SessionId = "OLD", ValidUntil = System.DateTime.Now.AddMinutes(-1) };
-                int before = server.Requests.Count;
-                fr = await Methods.GetConnection(settings, timedOut, Login());
-                Assert.Equal("NEW", ((SessionData)fr.returnObject).SessionId);
-                Assert.EndsWith("/Login", server.Requests[before].Path);
+                var timedOut = new SessionData { SessionId = live.SessionId, ValidUntil = DateTime.Now.AddMinutes(-1) };
+                Assert.NotEqual(live.SessionId, ((SessionData)(await Methods.GetConnection(settings, timedOut, Login())).returnObject).SessionId);
             }
         }
 
