@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Npgsql;
 
 namespace SAPbouiCOM
 {
@@ -16,14 +15,12 @@ namespace SAPbouiCOM
     }
 
     /// <summary>
-    /// Reads and writes the company database (the DI company's database) for the forms' data
-    /// sources; values always go as parameters.
+    /// Reads and writes the company database for the forms' data sources, through the DI
+    /// company's connection; values always go as parameters.
     /// </summary>
     internal sealed class Db
     {
         private readonly SAPbobsCOM.Company company;
-        private readonly object sync = new object();
-        private NpgsqlConnection connection;
         private readonly Dictionary<string, List<DbField>> tableFields =
             new Dictionary<string, List<DbField>>(StringComparer.OrdinalIgnoreCase);
 
@@ -63,25 +60,12 @@ namespace SAPbouiCOM
             }
         }
 
-        private NpgsqlCommand Command(string sql, IList<object> args)
-        {
-            if (connection == null)
-            {
-                connection = new NpgsqlConnection(company.ConnectionString);
-                connection.Open();
-            }
-            var cmd = new NpgsqlCommand(sql, connection);
-            for (int i = 0; args != null && i < args.Count; i++)
-                cmd.Parameters.Add(new NpgsqlParameter("p" + i, args[i] ?? DBNull.Value));
-            return cmd;
-        }
-
         /// <summary>Runs a query with parameters @p0, @p1 ... and returns its rows by column name.</summary>
         public List<Dictionary<string, object>> Query(string sql, params object[] args)
         {
             var rows = new List<Dictionary<string, object>>();
-            lock (sync)
-                using (var cmd = Command(sql, args))
+            lock (company.Sync)
+                using (var cmd = company.Command(sql, args))
                 using (var rd = cmd.ExecuteReader())
                     while (rd.Read())
                     {
@@ -95,15 +79,13 @@ namespace SAPbouiCOM
 
         public int Execute(string sql, params object[] args)
         {
-            lock (sync)
-                using (var cmd = Command(sql, args))
-                    return cmd.ExecuteNonQuery();
+            return company.Execute(sql, args);
         }
 
         /// <summary>The columns of a table (empty when the table does not exist).</summary>
         public List<DbField> Fields(string table)
         {
-            lock (sync)
+            lock (company.Sync)
             {
                 if (tableFields.TryGetValue(table, out var list))
                     return list;
