@@ -69,7 +69,7 @@ namespace Avalara.AvaTax.RestClient
             }
             lock (ServiceState.Lock)
             {
-                ServiceState.Transactions.TryGetValue(Key(company.companyCode, code), out var earlier);
+                ServiceState.Transactions.TryGetValue(Key(company.companyCode, code, model.type), out var earlier);
                 return Record(model, result, earlier);
             }
         }
@@ -131,7 +131,7 @@ namespace Avalara.AvaTax.RestClient
             result.id = ServiceState.NextTransactionId++;
             result.version = (earlier?.Result.version ?? 0) + 1;
             result.status = request.commit == true ? "Committed" : "Saved";
-            ServiceState.Transactions[Key(result.companyCode, result.code)] =
+            ServiceState.Transactions[Key(result.companyCode, result.code, result.type)] =
                 new StoredTransaction { Request = Clone(request), Result = result, Time = DateTime.UtcNow };
             return result;
         }
@@ -139,12 +139,12 @@ namespace Avalara.AvaTax.RestClient
         static StoredTransaction Find(string companyCode, string code, DocumentType type)
         {
             var company = ServiceState.Company(companyCode);
-            if (!ServiceState.Transactions.TryGetValue(Key(company.companyCode, (code ?? "").Trim()), out var stored) || stored.Result.type != type)
+            if (!ServiceState.Transactions.TryGetValue(Key(company.companyCode, (code ?? "").Trim(), type), out var stored) || stored.Result.type != type)
                 throw new AvaTaxError("EntityNotFoundError", $"Transaction '{code}' of type {type} was not found in company {company.companyCode}.");
             return stored;
         }
 
-        static string Key(string companyCode, string code) => companyCode.ToUpperInvariant() + "\n" + code;
+        static string Key(string companyCode, string code, DocumentType? type) => companyCode.ToUpperInvariant() + "\n" + code + "\n" + type;
 
         static T Clone<T>(T o) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(o));
     }

@@ -321,6 +321,8 @@ namespace SAPbobsCOM
                 H.V["DocEntry"] = entry;
                 H.V["DocNum"] = Co.NextNumber(HeaderTable, "DocNum");
                 Defaults();
+                PartnerAddresses();
+                OneRowPerJurisdiction();
                 Recalc();
                 Co.Insert(HeaderTable, H.V);
                 WriteChildren(entry);
@@ -346,6 +348,7 @@ namespace SAPbobsCOM
             {
                 Validate();
                 Defaults();
+                OneRowPerJurisdiction();
                 Recalc();
                 Co.Update(HeaderTable, H.V, "DocEntry");
                 DeleteChildren(DocEntry);
@@ -376,14 +379,26 @@ namespace SAPbobsCOM
             return Update();
         }
 
-        /// <summary>Posts a loaded draft as the document of its ObjType; GetNewObjectKey then gives the new DocEntry.</summary>
+        /// <summary>
+        /// Posts a loaded draft as the document of its ObjType, with its tax rows and user fields;
+        /// GetNewObjectKey then gives the new DocEntry and the draft is closed.
+        /// </summary>
         public int SaveDraftToDocument()
         {
             if (type != BoObjectTypes.oDrafts || !loaded) return Co.Fail(-5002, "Only a loaded draft can be saved to a document");
-            var target = new Documents(Co, DocObjectCode) { H = H.Clone() };
+            int rc = AddCopy(DocObjectCode, "DocStatus", "O");
+            if (rc == 0)
+                Co.Execute("UPDATE " + Company.Q(HeaderTable) + " SET \"DocStatus\" = 'C' WHERE \"DocEntry\" = @p0", DocEntry);
+            return rc;
+        }
+
+        /// <summary>Adds a copy of this document as a new document of a type, with the given header values (name, value ...).</summary>
+        internal int AddCopy(BoObjectTypes targetType, params object[] header)
+        {
+            var target = new Documents(Co, targetType) { H = H.Clone() };
             target.H.V.Remove("DocEntry");
             target.H.V.Remove("DocNum");
-            target.H.V["DocStatus"] = "O";
+            for (int i = 0; i + 1 < header.Length; i += 2) target.H.V[(string)header[i]] = header[i + 1];
             return target.Add();
         }
 
@@ -416,6 +431,39 @@ namespace SAPbobsCOM
             }
             foreach (var e in H.Kid("Expenses").Kept)
                 if (!e.Has("Status")) e.V["Status"] = "O";
+        }
+
+        /// <summary>As in the ERP, a document added without addresses takes the partner's default ship-to and bill-to.</summary>
+        void PartnerAddresses()
+        {
+            var bp = Co.Select("SELECT \"ShipToDef\", \"BillToDef\" FROM \"OCRD\" WHERE \"CardCode\" = @p0", S("CardCode"))[0];
+            var addr = H.Kid("Address").Current;
+            string[] fields = { "Street", "StreetNo", "Block", "Building", "City", "ZipCode", "County", "State", "Country" };
+            foreach (var (side, code, def) in new[] { ("S", "ShipToCode", "ShipToDef"), ("B", "PayToCode", "BillToDef") })
+            {
+                if (S(code) == "") H.V[code] = Cv.Str(bp[def]);
+                if (fields.Any(f => Cv.Str(addr.Get(f + side)) != "")) continue;
+                var rows = Co.Select("SELECT * FROM \"CRD1\" WHERE \"CardCode\" = @p0 AND \"AdresType\" = @p1 AND \"Address\" = @p2", S("CardCode"), side, S(code));
+                if (rows.Count == 0) continue;
+                foreach (var f in fields)
+                    if (rows[0].TryGetValue(f, out var v)) addr.Set(f + side, v);
+            }
+        }
+
+        /// <summary>A line, line expense or freight holds one jurisdiction row per code: a row set later for a code replaces the earlier one.</summary>
+        void OneRowPerJurisdiction()
+        {
+            var lines = H.Kid("Lines").Items;
+            foreach (var owner in lines.Concat(lines.SelectMany(l => l.Kid("Expenses").Items)).Concat(H.Kid("Expenses").Items))
+            {
+                var rows = owner.Kid("Tax");
+                for (int i = rows.Items.Count - 2; i >= 0; i--)
+                {
+                    string code = Cv.Str(rows.Items[i].Get("StaCode"));
+                    if (code != "" && rows.Items.Skip(i + 1).Any(r => r.Keep && Cv.Str(r.Get("StaCode")) == code)) rows.Items.RemoveAt(i);
+                }
+                rows.Cur = Math.Max(0, Math.Min(rows.Cur, rows.Items.Count - 1));
+            }
         }
 
         static readonly string[] ChildTables = { "1", "2", "3", "4", "9", "10", "12", "21" };

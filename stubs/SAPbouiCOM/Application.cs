@@ -126,15 +126,20 @@ namespace SAPbouiCOM
             return form;
         }
 
-        /// <summary>Runs a menu entry (MenuEvent before and after); "5907" saves the active document as a draft.</summary>
+        /// <summary>
+        /// Runs a menu entry (MenuEvent before and after); "5907" saves the active document as a draft,
+        /// "1284" opens the cancellation of the active A/R invoice or credit memo.
+        /// </summary>
         public void ActivateMenuItem(string MenuUID)
         {
-            if (MenuUID != DocumentForms.SaveAsDraftMenu && !Menus.Exists(MenuUID))
+            if (MenuUID != DocumentForms.SaveAsDraftMenu && MenuUID != DocumentForms.CancelMenu && !Menus.Exists(MenuUID))
                 throw new Exception("Menu - Not found: " + MenuUID);
             if (!RaiseMenu(MenuUID, true))
                 return;
             if (MenuUID == DocumentForms.SaveAsDraftMenu)
                 DocumentForms.SaveAsDraft(Forms.ActiveForm);
+            else if (MenuUID == DocumentForms.CancelMenu)
+                DocumentForms.OpenCancellation(Forms.ActiveForm);
             RaiseMenu(MenuUID, false);
         }
 

@@ -26,6 +26,7 @@ namespace SAPbouiCOM
     internal static class DocumentForms
     {
         public const string SaveAsDraftMenu = "5907";
+        public const string CancelMenu = "1284";
         public const string FreightFormType = "3007";
 
         public static readonly DocKind[] Kinds =
@@ -243,6 +244,22 @@ namespace SAPbouiCOM
         }
 
         /// <summary>
+        /// "Cancel" on an added A/R invoice or credit memo: opens its cancellation document, a form of
+        /// the same type in add mode with the original's data and Canceled = 'C'.
+        /// </summary>
+        public static Form OpenCancellation(Form original)
+        {
+            if (!(original.Logic is DocumentLogic logic) || original.Mode != BoFormMode.fm_OK_MODE || logic.LoadedEntry <= 0
+                || (logic.Kind.ObjType != BoObjectTypes.oInvoices && logic.Kind.ObjType != BoObjectTypes.oCreditNotes))
+                throw new Exception("Cancel: the active form is not an added A/R invoice or credit memo");
+            var app = original.Application;
+            var form = Create(app, logic.Kind);
+            ((DocumentLogic)form.Logic).LoadCancellation(logic.LoadedEntry);
+            app.ShowNewForm(form);
+            return form;
+        }
+
+        /// <summary>
         /// Opens the user-fields side form of a document form: type minus the form's type, same
         /// type count, one edit text per header user field, on the document's own header data.
         /// </summary>
@@ -345,12 +362,15 @@ namespace SAPbouiCOM
         private readonly DocKind kind;
         private bool isDraft;
         private int loadedEntry;
+        private int cancelOf;
 
         public DocumentLogic(Form form, DocKind kind) : base(form)
         {
             this.kind = kind;
         }
 
+        public DocKind Kind => kind;
+        public int LoadedEntry => isDraft || form.Mode != BoFormMode.fm_OK_MODE ? 0 : loadedEntry;
         private Application App => form.Application;
         private DBDataSource Ds(string table) => form.DataSources.DBDataSources.Item(table);
         private DBDataSource Header => Ds(kind.Header);
@@ -437,6 +457,7 @@ namespace SAPbouiCOM
             AddTrailingLine();
             isDraft = false;
             loadedEntry = 0;
+            cancelOf = 0;
             SetStatus("1");
             AddSeriesValue();
             SetEditable(true);
@@ -478,6 +499,7 @@ namespace SAPbouiCOM
                 Ds(kind.Address).AddBlank();
             isDraft = draft;
             loadedEntry = docEntry;
+            cancelOf = 0;
             string docStatus = Get(Header, "DocStatus");
             string canceled = Get(Header, "Canceled");
             bool editable = draft || (docStatus != "C" && canceled != "Y" && canceled != "C");
@@ -487,6 +509,17 @@ namespace SAPbouiCOM
             SetEditable(editable);
             AddSeriesValue();
             ShowMatrixOfType();
+        }
+
+        /// <summary>The cancellation document of a stored one: its data, Canceled = 'C', add mode.</summary>
+        public void LoadCancellation(int docEntry)
+        {
+            Load(kind.Header, kind.Prefix, docEntry, false);
+            SetIf(Header, "Canceled", "C");
+            loadedEntry = 0;
+            cancelOf = docEntry;
+            form.SetModeQuietly(BoFormMode.fm_ADD_MODE);
+            UpdateButton();
         }
 
         private static void Fill(DBDataSource ds, List<Dictionary<string, string>> rows)
@@ -601,6 +634,8 @@ namespace SAPbouiCOM
 
         public override void ModeChanged(BoFormMode oldMode, BoFormMode newMode)
         {
+            // The client enables button 1 again with each change of the form mode.
+            form.Items.Item("1").Enabled = true;
             if (newMode == BoFormMode.fm_FIND_MODE)
                 ClearForFind();
             else if (newMode == BoFormMode.fm_ADD_MODE)
@@ -650,6 +685,8 @@ namespace SAPbouiCOM
                 App.RaiseFormData(form, BoEventTypes.et_FORM_DATA_ADD, false, false, "", kind.ObjCode);
                 return false;
             }
+            if (cancelOf > 0)
+                App.Db.Execute("UPDATE " + Db.Name(kind.Header) + " SET \"CANCELED\" = 'Y' WHERE \"DocEntry\" = @p0", cancelOf);
             App.StatusBar.SetText("Operation completed successfully", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
             // While the after-event runs, the form holds the keys of the document just added.
             var added = App.Db.Select(kind.Header, Db.Where("DocEntry", docEntry));
@@ -746,11 +783,27 @@ namespace SAPbouiCOM
         {
             error = "";
             var company = App.DICompany;
-            var doc = (Documents)company.GetBusinessObject(asDraft ? BoObjectTypes.oDrafts : kind.ObjType);
-            if (asDraft)
-                doc.DocObjectCode = kind.ObjType;
-            WriteDocument(doc, false);
-            if (doc.Add() != 0)
+            int rc;
+            if (!asDraft && (isDraft || cancelOf > 0))
+            {
+                // From a draft or as a cancellation the document is made from the stored one, with its tax rows and user fields.
+                var stored = (Documents)company.GetBusinessObject(isDraft ? BoObjectTypes.oDrafts : kind.ObjType);
+                rc = stored.GetByKey(isDraft ? loadedEntry : cancelOf) ? 0 : -1;
+                if (rc == 0)
+                {
+                    WriteDocument(stored, true);
+                    rc = isDraft ? stored.SaveDraftToDocument() : stored.AddCopy(kind.ObjType, "CANCELED", "C");
+                }
+            }
+            else
+            {
+                var doc = (Documents)company.GetBusinessObject(asDraft ? BoObjectTypes.oDrafts : kind.ObjType);
+                if (asDraft)
+                    doc.DocObjectCode = kind.ObjType;
+                WriteDocument(doc, false);
+                rc = doc.Add();
+            }
+            if (rc != 0)
             {
                 error = company.GetLastErrorDescription();
                 if (string.IsNullOrEmpty(error))

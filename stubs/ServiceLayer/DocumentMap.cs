@@ -62,7 +62,7 @@ namespace ServiceLayerStandIn
 
         static readonly Col[] Line =
         {
-            I("LineNum", "LineNum"), I("VisualOrder", "VisOrder"), C("ItemCode"), C("ItemDescription", "Dscription"),
+            I("DocEntry", "DocEntry"), I("LineNum", "LineNum"), I("VisualOrder", "VisOrder"), C("ItemCode"), C("ItemDescription", "Dscription"),
             N("Quantity", "Quantity"), N("Price", "Price"), N("UnitPrice", "PriceBefDi"), N("DiscountPercent", "DiscPrcnt"),
             N("LineTotal", "LineTotal"), N("RowTotalFC", "TotalFrgn"), N("RowTotalSC", "TotalSumSy"), C("TaxCode"), C("VatGroup"),
             N("TaxTotal", "VatSum"), C("Currency"), N("Rate", "Rate"), X("TaxLiable", "TaxStatus", Cv.YesNo),

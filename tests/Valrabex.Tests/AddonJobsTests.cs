@@ -100,6 +100,9 @@ namespace Valrabex.Tests
             draft = app.Host.OpenDraft(1);
             app.Host.Click(draft, "1");
             Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"OINV\"")));
+            Assert.Equal(26.63, Convert.ToDouble(Scalar("SELECT \"VatSum\" FROM \"OINV\"")), 2);
+            Assert.Equal(26.63, Convert.ToDouble(Scalar("SELECT SUM(\"ExtTaxSum\") FROM \"INV4\"")), 2);
+            Assert.Equal("C", Scalar("SELECT \"DocStatus\" FROM \"ODRF\""));
             Assert.Equal("Document committed to Avalara", LastStatus(app));
             Assert.Equal("1", Scalar("SELECT \"U_Commit\" FROM \"@VALRABEX_ATX_LOG\" ORDER BY CAST(\"Code\" AS integer) DESC LIMIT 1"));
         }
@@ -114,6 +117,40 @@ namespace Valrabex.Tests
             Assert.Equal("Y", Scalar("SELECT \"U_VALRABEX_ATCAL\" FROM \"ORDR\""));
             Assert.Equal("SalesOrder", Scalar("SELECT \"U_DocType\" FROM \"@VALRABEX_ATX_LOG\""));
             Assert.Equal(6L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"@VALRABEX_ATX_LOG2\"")));
+
+            var form = app.Host.OpenForm("139", 1);
+            app.Host.SetCell(form, "38", "11", 1, "3");
+            app.Host.Click(form, "1");
+            Assert.Equal(35.51, Convert.ToDouble(Scalar("SELECT \"VatSum\" FROM \"ORDR\"")), 2);
+            Assert.Equal(6L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"RDR4\"")));
+
+            // "Calculate tax" on the saved order reloads it through find mode.
+            app.Host.Click(form, "btnCalcTax");
+            Assert.Equal("35.51", app.Host.GetValue(form, "27"));
+        }
+
+        [Fact]
+        public void A7_cancelling_a_credit_memo_commits_a_return_beside_the_invoice_of_the_same_number()
+        {
+            var app = Start("vx_a7");
+            var start = DateTime.UtcNow;
+            foreach (var type in new[] { "133", "179" })
+            {
+                app.Host.QueueMessageBoxAnswer(1);
+                app.Host.Click(NewDocument(app, type, "C20000"), "1");
+                app.Host.Click(app.Forms.ActiveForm, "1");
+            }
+            app.Host.ClickMenu("1284");
+            app.Host.Click(app.Forms.ActiveForm, "1");
+
+            Assert.Equal("Y", Scalar("SELECT \"CANCELED\" FROM \"ORIN\" WHERE \"DocEntry\" = 1"));
+            Assert.Equal("Document committed to Avalara", LastStatus(app));
+            lock (Avalara.AvaTax.RestClient.ServiceState.Lock)
+            {
+                var committed = Avalara.AvaTax.RestClient.ServiceState.Transactions.Values.Where(t => t.Time >= start && t.Result.status == "Committed")
+                    .Select(t => t.Result.type + " " + t.Result.code).ToList();
+                Assert.Equal(new[] { "ReturnInvoice 1", "ReturnInvoice C2", "SalesInvoice 1" }, committed.OrderBy(c => c, StringComparer.Ordinal));
+            }
         }
 
         [Fact]

@@ -15,17 +15,17 @@ namespace Valrabex.Tests
     {
         /// <summary>
         /// The add-on on a new company database (one per test: the add-on of an earlier test keeps
-        /// its connection); its CertCapture settings row points to 127.0.0.1:50100.
+        /// its connection); its CertCapture settings row points to 127.0.0.1:30100 (below the ephemeral ports).
         /// </summary>
         private static void StartAddon(string db, params string[] sql)
         {
-            Valrabex.AvataxAddon.Program.Start(CompanyDb.Create(db, sql));
+            Valrabex.AvataxAddon.Program.Start(CompanyDb.Create(db, new[] { "UPDATE \"@VALRABEX_ATX_CCSETT\" SET \"U_URL\" = 'http://127.0.0.1:30100/'" }.Concat(sql).ToArray()));
         }
 
         /// <summary>The service with the credentials and client code of the settings row.</summary>
         private static CertCaptureServer StartService()
         {
-            return CertCaptureServer.Start(50100, "valrabex", "valrabex", "VALRABEX");
+            return CertCaptureServer.Start(30100, "valrabex", "valrabex", "VALRABEX");
         }
 
         private static JArray Data(object listAnswer)

@@ -101,7 +101,7 @@ namespace Valrabex.Tests
         [Fact]
         public void A9_the_connection_test_logs_in_with_the_saved_settings_and_reports_a_refusal()
         {
-            var (app, server) = Start("vx_sl_a9", 50010);
+            var (app, server) = Start("vx_sl_a9", 30010);
             using (server)
             {
                 app.Host.ClickMenu("VALRABEX_ATX_SLSETT");
@@ -121,7 +121,7 @@ namespace Valrabex.Tests
         public void A4_A6_A7_orders_and_invoices_calculate_save_and_commit_through_the_service_layer()
         {
             // The invoice's form reads the VAT id field as a column and its draft as a Service Layer property: a user field is both.
-            var (app, server) = Start("vx_sl_a4", 50011, "ALTER TABLE \"OCRD\" ADD COLUMN \"U_VATID\" varchar(32)", "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_vatidfld\" = 'U_VATID'");
+            var (app, server) = Start("vx_sl_a4", 30011, "ALTER TABLE \"OCRD\" ADD COLUMN \"U_VATID\" varchar(32)", "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_vatidfld\" = 'U_VATID'");
             using (server)
             {
                 app.Host.Click(NewDocument(app, "139"), "1");
@@ -147,7 +147,7 @@ namespace Valrabex.Tests
         [Fact]
         public async Task Reconcile_commits_and_patches_the_tax_and_Adjust_replaces_the_committed_transaction()
         {
-            var (app, server) = Start("vx_sl_rec", 50012);
+            var (app, server) = Start("vx_sl_rec", 30012);
             using (server)
             {
                 int entry = AddDocument(SAPbobsCOM.BoObjectTypes.oInvoices);
@@ -173,7 +173,7 @@ namespace Valrabex.Tests
         [Fact]
         public async Task L11_the_wizard_copies_two_orders_into_one_invoice_with_tax_commits_it_and_closes_the_orders()
         {
-            var (app, server) = Start("vx_sl_l11", 50013);
+            var (app, server) = Start("vx_sl_l11", 30013);
             using (server)
             {
                 int first = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders), second = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders);
@@ -192,7 +192,7 @@ namespace Valrabex.Tests
                 Assert.True(fr.succeed, fr.error);
                 Assert.Equal("SAP Document created. Posted to Avalara", process.dt.GetValue("Message", 1));
                 Assert.Equal(53.26, Number("SELECT \"U_VALRABEX_TAXSATAX\" FROM \"OINV\""), 2);
-                Assert.Equal(4L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"INV1\" WHERE \"BaseType\" = 17")));
+                Assert.Equal(4L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"INV1\" WHERE \"BaseType\" = 17 AND \"BaseEntry\" IN (" + first + ", " + second + ")")));
                 Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"ORDR\" WHERE \"DocStatus\" = 'C'")));
             }
         }
@@ -200,7 +200,7 @@ namespace Valrabex.Tests
         [Fact]
         public async Task L12_a_draft_is_posted_as_its_invoice_and_deleted()
         {
-            var (app, server) = Start("vx_sl_l12", 50014);
+            var (app, server) = Start("vx_sl_l12", 30014);
             using (server)
             {
                 var fr = await Valrabex.AvataxLogic.Biz.Drafts.DraftPostAsDocumentSL(AddDocument(SAPbobsCOM.BoObjectTypes.oDrafts));
@@ -214,7 +214,7 @@ namespace Valrabex.Tests
         [Fact]
         public async Task Partner_address_updates_write_the_resolved_address_tax_code_and_entity_use_code_or_report_a_missing_address()
         {
-            var (app, server) = Start("vx_sl_addr", 50015, "UPDATE \"CRD1\" SET \"TaxCode\" = ''");
+            var (app, server) = Start("vx_sl_addr", 30015, "UPDATE \"CRD1\" SET \"TaxCode\" = ''");
             using (server)
             {
                 var resolved = new Avalara.AvaTax.RestClient.ValidatedAddressInfo { line1 = "350 Fifth Ave", city = "New York", region = "NY", postalCode = "10001-2001", country = "US", latitude = 40.7484m, longitude = -73.9857m };
@@ -238,7 +238,7 @@ namespace Valrabex.Tests
         [Fact]
         public void LightUpdate_patches_only_the_tax_fields_and_changeApplyTaxOnFirstInstallment_flips_the_flag()
         {
-            var (app, server) = Start("vx_sl_cfg", 50016);
+            var (app, server) = Start("vx_sl_cfg", 30016);
             using (server)
             {
                 int light = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders), full = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders);

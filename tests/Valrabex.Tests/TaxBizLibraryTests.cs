@@ -31,20 +31,13 @@ namespace Valrabex.Tests
         }
 
         /// <summary>
-        /// Adds a document of C20000 (I001 2 x 100, I002 4 x 25, tax code AVATAX unless given), its address
-        /// extension filled from the partner's ship-to as the ERP fills it; returns the DocEntry.
+        /// Adds a document of C20000 (I001 2 x 100, I002 4 x 25, tax code AVATAX unless given), without an
+        /// address: the ERP fills it from the partner's defaults; returns the DocEntry.
         /// </summary>
         private static int AddDocument(BoObjectTypes type, Action<Documents> more = null, string taxCode = "AVATAX", double qty1 = 2)
         {
             var doc = (Documents)Globals.SBOCompany.GetBusinessObject(type);
             doc.CardCode = "C20000";
-            doc.ShipToCode = "SHIP";
-            doc.PayToCode = "BILL";
-            doc.AddressExtension.ShipToStreet = "350 5th Ave";
-            doc.AddressExtension.ShipToCity = "New York";
-            doc.AddressExtension.ShipToZipCode = "10001";
-            doc.AddressExtension.ShipToState = "NY";
-            doc.AddressExtension.ShipToCountry = "US";
             doc.Lines.ItemCode = "I001";
             doc.Lines.Quantity = qty1;
             doc.Lines.Price = 100;
@@ -66,11 +59,11 @@ namespace Valrabex.Tests
             return (AvaTaxClient)AvataxCommon.AvataxClientGet().returnObject;
         }
 
-        /// <summary>What the AvaTax replacement holds under a transaction code.</summary>
-        private static TransactionModel Held(string code)
+        /// <summary>What the AvaTax replacement holds under a transaction code and type.</summary>
+        private static TransactionModel Held(string code, DocumentType type = DocumentType.SalesInvoice)
         {
             lock (ServiceState.Lock)
-                return ServiceState.Transactions.Values.Select(t => t.Result).Single(r => r.code == code && r.companyCode == AvataxSettings.CompanyCode);
+                return ServiceState.Transactions.Values.Select(t => t.Result).Single(r => r.code == code && r.type == type && r.companyCode == AvataxSettings.CompanyCode);
         }
 
         private static FunctionResult Calculate(int docEntry, BoObjectTypes type, bool commit, bool setTax, string code = "")
@@ -330,8 +323,8 @@ namespace Valrabex.Tests
 
             var commit = Calculate(memo, BoObjectTypes.oCreditNotes, true, false, "vx_lib_ret");
             Assert.Equal(DocumentType.ReturnInvoice, ((TaxCalculationModel)commit.returnObject).Request.type);
-            Assert.Equal("Committed", Held("vx_lib_ret").status);
-            Assert.Equal(-26.63m, Held("vx_lib_ret").totalTax);
+            Assert.Equal("Committed", Held("vx_lib_ret", DocumentType.ReturnInvoice).status);
+            Assert.Equal(-26.63m, Held("vx_lib_ret", DocumentType.ReturnInvoice).totalTax);
         }
     }
 }
