@@ -247,16 +247,16 @@ namespace Valrabex.AvataxLogic
                         oItem.String = validatedAddress.longitude.ToString();
                         break;
                     case "13000000":
-                        // The warehouse LATS/LONS columns are only written when the company
+                        // The warehouse LAT/LON columns are only written when the company
                         // version is above 1000000; below that the coordinates are not written to
                         // the warehouse row.
                         if (Globals.SBOCompany.Version > 1000000)
                         {
                             oRow = (SAPbouiCOM.Matrix)form.Items.Item("10000003").Specific;
 
-                            oItem = (SAPbouiCOM.EditText)oRow.Columns.Item("U_VALRABEX_LATS").Cells.Item(1).Specific;
+                            oItem = (SAPbouiCOM.EditText)oRow.Columns.Item("U_VALRABEX_LAT").Cells.Item(1).Specific;
                             oItem.String = validatedAddress.latitude.ToString();
-                            oItem = (SAPbouiCOM.EditText)oRow.Columns.Item("U_VALRABEX_LONS").Cells.Item(1).Specific;
+                            oItem = (SAPbouiCOM.EditText)oRow.Columns.Item("U_VALRABEX_LON").Cells.Item(1).Specific;
                             oItem.String = validatedAddress.longitude.ToString();
                         }
                         break;

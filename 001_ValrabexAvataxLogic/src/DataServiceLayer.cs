@@ -68,9 +68,9 @@ namespace Valrabex.AvataxLogic
                 ret.VatLiable = json["VatLiable"].ToString() == "vLiable" ? true : false;
                 ret.ExemptNum = json["ExemptNum"].ToString();
                 ret.Email = json["EmailAddress"].ToString();
-                // The id field name comes from settings and must exist on the partner, or the read
-                // throws.
-                ret.VATId = json[AvataxSettings.BusinessPartnerIdNoField].ToString();
+                // The id field is the OCRD column named in settings; on the Service Layer LicTradNum
+                // is FederalTaxID, a user field keeps its name.
+                ret.VATId = json[AvataxSettings.BusinessPartnerIdNoField == "LicTradNum" ? "FederalTaxID" : AvataxSettings.BusinessPartnerIdNoField].ToString();
                 // Every user-defined field starting with U_ is copied as text, keyed by its name.
                 foreach(var udf in json.Properties().Where(x => x.Name.StartsWith("U_")))
                     ret.UDFs.Add(udf.Name, json[udf.Name].ToString());
@@ -334,7 +334,7 @@ namespace Valrabex.AvataxLogic
                         query = $"Returns({docEntry})";
                         break;
                     case (234000031):
-                        query = $"ReturnRequests({docEntry})";
+                        query = $"ReturnRequest({docEntry})";
                         break;
                     case (17):
                         query = $"Orders({docEntry})";

@@ -29,11 +29,8 @@ namespace Valrabex.AvataxLogic
                     while (true)
                     {
                         doc.DocumentReferences.SetCurrentLine(i);
-                        // A match here leaves documentHasJeRef false, so the early return below is
-                        // never taken and a second reconciliation entry can be booked for the same
-                        // document.
                         if (doc.DocumentReferences.ReferencedObjectType == ReferencedObjectTypeEnum.rot_JournalPosting && doc.DocumentReferences.Remark == "Rencilliation Journal Entry")
-                            documentHasJeRef = false;
+                            documentHasJeRef = true;
                         i++;
                     }
                 }

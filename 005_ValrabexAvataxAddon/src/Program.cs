@@ -30,6 +30,7 @@ namespace Valrabex.AvataxAddon
             Globals.SBOApplication = application;
             Globals.Init((SAPbobsCOM.Company)application.Company.GetDICompany());
             AvataxSettings.Load();
+            Cache.CachedWarehousesClear();
             DBObjects.UserPermissionsCreate();
 
             application.Menus.Item("43525").SubMenus.Add("VALRABEX_ATX_SLSETT", "Avatax Service Layer Settings", BoMenuType.mt_STRING, -1);

@@ -36,7 +36,7 @@ namespace SAPbouiCOM
             new object[] { "10000003", ItemKind.EditText, "Street" }, new object[] { "10000011", ItemKind.EditText, "City" },
             new object[] { "10000013", ItemKind.EditText, "ZipCode" }, new object[] { "10000017", ItemKind.ComboBox, "State" },
             new object[] { "10000019", ItemKind.ComboBox, "Country" },
-            new object[] { "U_VALRABEX_LATS", ItemKind.EditText, "U_VALRABEX_LAT" }, new object[] { "U_VALRABEX_LONS", ItemKind.EditText, "U_VALRABEX_LON" },
+            new object[] { "U_VALRABEX_LAT", ItemKind.EditText, "U_VALRABEX_LAT" }, new object[] { "U_VALRABEX_LON", ItemKind.EditText, "U_VALRABEX_LON" },
         };
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace Valrabex.Tests
             Assert.Equal("[{\"name\":\"New York\"},{\"name\":\"Texas\"}]", ((JArray)shipTo.returnObject).ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(new[] { "New York", "Texas" }, Names(CertCaptureData.BpStatesGet("C20000", true, false)));
             Assert.Equal(new[] { "California", "New York" }, Names(CertCaptureData.BpStatesGet("C20000", false, true)));
-            Assert.Equal(new[] { "California", "New York", "Texas" }, Names(CertCaptureData.BpStatesGet("C20000", true, true)).Distinct());
+            Assert.Equal(new[] { "California", "New York", "Texas" }, Names(CertCaptureData.BpStatesGet("C20000", true, true)));
             Assert.Empty(Names(CertCaptureData.BpStatesGet("C20000", false, false)));
 
             using (StartService())

@@ -61,8 +61,8 @@ namespace Valrabex.Tests
             Assert.True(AddressValidation.InvokeAvalaraVerifyAddress(warehouse));
             Assert.Equal("18 Technology Dr", app.Host.GetCell(warehouse, "10000003", "10000003", 1));
             Assert.Equal("Irvine", app.Host.GetCell(warehouse, "10000003", "10000011", 1));
-            Assert.Equal("33.684567", app.Host.GetCell(warehouse, "10000003", "U_VALRABEX_LATS", 1));
-            Assert.Equal("-117.826505", app.Host.GetCell(warehouse, "10000003", "U_VALRABEX_LONS", 1));
+            Assert.Equal("33.684567", app.Host.GetCell(warehouse, "10000003", "U_VALRABEX_LAT", 1));
+            Assert.Equal("-117.826505", warehouse.DataSources.DBDataSources.Item("OWHS").GetValue("U_VALRABEX_LON", 0));
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Valrabex.Tests
         {
             string conn = CompanyDb.Create(db, new[]
             {
-                "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_autCal1\" = 'Y', \"U_vatidfld\" = 'FederalTaxID'",
+                "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_autCal1\" = 'Y'",
                 "UPDATE \"@VALRABEX_ATX_SLSETT\" SET \"U_Enabled\" = 'Y', \"U_URI\" = 'http://127.0.0.1:" + port + "/b1s/v1/', \"U_UserName\" = 'manager', \"U_Password\" = 'valrabex'"
             }.Concat(sql).ToArray());
             var server = ServiceLayerServer.Start(port, conn);
@@ -120,8 +120,7 @@ namespace Valrabex.Tests
         [Fact]
         public void A4_A6_A7_orders_and_invoices_calculate_save_and_commit_through_the_service_layer()
         {
-            // The invoice's form reads the VAT id field as a column and its draft as a Service Layer property: a user field is both.
-            var (app, server) = Start("vx_sl_a4", 30011, "ALTER TABLE \"OCRD\" ADD COLUMN \"U_VATID\" varchar(32)", "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_vatidfld\" = 'U_VATID'");
+            var (app, server) = Start("vx_sl_a4", 30011);
             using (server)
             {
                 app.Host.Click(NewDocument(app, "139"), "1");

@@ -74,7 +74,8 @@ namespace Valrabex.Tests
         [Fact]
         public void L6_reconciling_an_invoice_commits_it_writes_only_the_udfs_and_logs_reconcile()
         {
-            Start("vx_lib_rec");
+            Cache.cachedWarehouses = null;  // as in a new process: the start readies the cache
+            Start("vx_lib_rec", "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_addJrnl\" = 'Y'");
             int entry = AddDocument(BoObjectTypes.oInvoices);
             string docNum = Convert.ToString(Scalar("SELECT \"DocNum\" FROM \"OINV\" WHERE \"DocEntry\" = " + entry));
             DateTime start = DateTime.UtcNow;
@@ -94,6 +95,9 @@ namespace Valrabex.Tests
             Assert.Equal("Y", Scalar("SELECT \"U_VALRABEX_ATCAL\" FROM \"OINV\""));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"INV4\"")));
             Assert.Equal("Reconcile", Scalar("SELECT \"U_CalcMethod\" FROM \"@VALRABEX_ATX_LOG\" WHERE \"U_DocCode\" = '" + docNum + "'"));
+
+            Assert.True(TaxBiz.ReconcileDocument(entry, BoObjectTypes.oInvoices, "", false, true, "C", false).succeed);
+            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"OJDT\"")));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using Valrabex.Common;
 using Newtonsoft.Json.Linq;
 using SAPbobsCOM;
 using System;
+using System.Linq;
 
 namespace Valrabex.AvataxLogic.CertCapture
 {
@@ -91,9 +92,7 @@ namespace Valrabex.AvataxLogic.CertCapture
 
                         state.Add("name", o_rec.Fields.Item("Name").Value.ToString().Trim());
 
-                        // JArray.Contains compares by reference, and each state is a new JObject,
-                        // so this check never finds a match and duplicate names are still added.
-                        if (!states.Contains(state))
+                        if (!states.Any(s => JToken.DeepEquals(s, state)))
                         {
                             states.Add(state);
                         }
