@@ -126,9 +126,7 @@ namespace Rentevio.AvataxEventService
             var seen = new HashSet<(BoObjectTypes, string)>();
             var committed = new HashSet<(BoObjectTypes, string)>();
             var rs = (Recordset)Globals.SBOCompany.GetBusinessObject(BoObjectTypes.BoRecordset);
-            rs.DoQuery("SELECT T0.\"U_SAPDoc\", T0.\"U_DocCode\", T0.\"U_Commit\", T0.\"U_DocType\" FROM \"@VALRABEX_ATX_LOG\" T0 " +
-                "WHERE T0.\"U_SAPDoc\" IN ('13', '14', '203', 'oInvoices', 'oCreditNotes', 'oDownPayments') " +
-                "ORDER BY CAST(T0.\"Code\" AS INTEGER)");
+            rs.DoQuery(Globals.dbRes.GetString("ValrabexAtxLogDocumentsGet"));
             while (!rs.EoF)
             {
                 BoObjectTypes type = TypeOf(rs.Fields.Item("U_SAPDoc").Value.ToString().Trim());
@@ -154,7 +152,9 @@ namespace Rentevio.AvataxEventService
 
         /// <summary>
         /// The DocEntry of the document whose number the code holds (TaxBiz builds the code from
-        /// DocNum, down payments with the prefix "DP"), 0 when there is none or the code is not such a number.
+        /// DocNum, down payments with the prefix "DP") and whose tax the add-on calculated
+        /// (U_VALRABEX_ATCAL 'Y'; a draft's code is its own DocNum), 0 when there is none or the
+        /// code is not such a number.
         /// </summary>
         private static int DocEntryOf(BoObjectTypes type, string code)
         {
@@ -167,7 +167,7 @@ namespace Rentevio.AvataxEventService
             if (!int.TryParse(code, NumberStyles.None, CultureInfo.InvariantCulture, out int docNum))
                 return 0;
             var rs = (Recordset)Globals.SBOCompany.GetBusinessObject(BoObjectTypes.BoRecordset);
-            rs.DoQuery($"SELECT T0.\"DocEntry\" FROM \"{table}\" T0 WHERE T0.\"DocNum\" = {docNum.ToString(CultureInfo.InvariantCulture)}");
+            rs.DoQuery(string.Format(Globals.dbRes.GetString("DocEntryGetCalculated"), table, docNum.ToString(CultureInfo.InvariantCulture)));
             return rs.RecordCount == 1 ? Convert.ToInt32(rs.Fields.Item("DocEntry").Value) : 0;
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalara.AvaTax.RestClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SAPbouiCOM;
 using Valrabex.AvataxLogic;
 using Valrabex.AvataxLogic.Ecm;
@@ -216,19 +218,36 @@ namespace Valrabex.Tests
         }
 
         [Fact]
-        public void L19_usage_events_return_quietly_while_the_service_address_is_withheld()
+        public void L19_usage_events_of_the_start_an_error_and_a_calculation_reach_the_event_service()
         {
             Start("vx_lc_events");
-            Globals.EventsReport = true;
-            try
+            // The service address is withheld in the source; the test points it at its own listener.
+            var uriField = typeof(Valrabex.EventsClient.Event).GetField("serviceURI", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            using (var listener = new TestListener())
             {
-                AvataxLogic.Biz.Events.PostInitEvent();
-                AvataxLogic.Biz.Events.PostErrorEvent(new { DocEntry = 1 }, new InvalidOperationException("failed"));
-                AvataxLogic.Biz.Events.PostTaxCalculation(new TaxCalculationModel { Request = new CreateTransactionModel { companyCode = "DEFAULT" } });
-            }
-            finally
-            {
-                Globals.EventsReport = false;
+                uriField.SetValue(null, listener.BaseUri);
+                Globals.EventsReport = true;
+                try
+                {
+                    AvataxLogic.Biz.Events.PostInitEvent();
+                    AvataxLogic.Biz.Events.PostErrorEvent(new { DocEntry = 1 }, new InvalidOperationException("failed"));
+                    AvataxLogic.Biz.Events.PostTaxCalculation(new TaxCalculationModel { Request = new CreateTransactionModel { companyCode = "VALRABEX" } });
+                    for (int i = 0; i < 100 && listener.Requests.Count < 3; i++)
+                        System.Threading.Thread.Sleep(50);
+                }
+                finally
+                {
+                    Globals.EventsReport = false;
+                    uriField.SetValue(null, "");
+                }
+                List<JObject> events;
+                lock (listener.Requests)
+                    events = listener.Requests.Select(r => JObject.Parse(JsonConvert.DeserializeObject<Valrabex.EventsClient.ApiRequest>(r.Body).Data)).ToList();
+                JObject Of(string type) => events.Single(e => (string)e["Event"] == type);
+                Assert.Equal(3, events.Count);
+                Assert.Contains("\"AvataxMode\"", (string)Of("AppInit")["Settings"]);
+                Assert.Contains("failed", (string)Of("Error")["Error"]);
+                Assert.Equal("VALRABEX", (string)Of("TaxCalculation")["AvataxCompany"]);
             }
         }
     }

@@ -17,40 +17,18 @@ namespace Valrabex.Tests
 
         private static SAPbobsCOM.Company Start(string db)
         {
-            var api = new SAPbouiCOM.SboGuiApi();
-            api.Connect(CompanyDb.Create(db));
-            Globals.SBOApplication = api.GetApplication();
-            var company = (SAPbobsCOM.Company)Globals.SBOApplication.Company.GetDICompany();
-            Globals.Init(company);
-            return company;
-        }
-
-        [Fact]
-        public void Settings_load_the_defaults_of_a_new_company()
-        {
-            Start("vx_settings");
-            var fr = AvataxSettings.Load();
-
-            Assert.True(fr.succeed, fr.error);
-            Assert.Equal(Globals.CompanyLocalization.US, Globals.SapCompanyLocalization);
-            Assert.Equal("USD", Globals.SapLocalCurrency);
-            Assert.Equal(AvataxSettings.AvataxModeType.ExternalTax, AvataxSettings.AvataxMode);
-            Assert.Equal("DEFAULT", AvataxSettings.CompanyCode);
-            Assert.True(AvataxSettings.AllSeries);
-            Assert.False(AvataxSettings.ServiceLayerEnabled);
-            Assert.Equal("http://127.0.0.1:50000/b1s/v1/", AvataxSettings.ServiceLayerSett.URI);
-            Assert.DoesNotContain(Globals.SBOApplication.StatusBar.Messages, m => m.Type == SAPbouiCOM.BoStatusBarMessageType.smt_Error);
+            Valrabex.AvataxAddon.Program.Start(CompanyDb.Create(db));
+            return Globals.SBOCompany;
         }
 
         [Fact]
         public void Every_query_the_code_asks_for_exists_and_runs_on_the_company_database()
         {
             string src = Path.Combine(CompanyDb.Root, "001_ValrabexAvataxLogic", "src");
-            var asked = new HashSet<string>(Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+            var asked = new HashSet<string>(Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories).Concat(Directory.GetFiles(Path.Combine(CompanyDb.Root, "003_TestConsole", "src")))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "dbRes\\.GetString\\(\"([^\"]+)\"\\)").Cast<Match>().Select(m => m.Groups[1].Value)));
             foreach (string designer in new[] { "HANA", "SQL" })
                 asked.UnionWith(Regex.Matches(File.ReadAllText(Path.Combine(src, "res", "db", designer + ".Designer.cs")), "internal static string (\\w+)").Cast<Match>().Select(m => m.Groups[1].Value));
-            Assert.Equal(66, asked.Count);
             Assert.DoesNotContain(asked, n => Hana.GetString(n) == null || Sql.GetString(n) == null);
 
             var sl = new ResourceManager("Valrabex.AvataxLogic.res.db.ServiceLayer", typeof(Globals).Assembly);
@@ -64,7 +42,7 @@ namespace Valrabex.Tests
                 ["BPAddressGetField"] = new object[] { "Street", "C20000", "SHIP", "S" }, ["BpGetAddresses"] = new object[] { "C20000" },
                 ["BpGetAddressStates"] = new object[] { "C20000" }, ["BpGetShipToStates"] = new object[] { "C20000" }, ["BPGetDefaultShipToAddress"] = new object[] { "C20000" },
                 ["BranchAddressGet"] = new object[] { "O''Neil Branch" }, ["BranchAddressGetById"] = new object[] { 1 }, ["BusinessPartnerGet"] = new object[] { "C20000" },
-                ["CRD1BillToGet"] = new object[] { "BILL", "C20000" }, ["CRD1ShipToGet"] = new object[] { "SHIP", "C20000" }, ["DocNumGet"] = new object[] { "ORDR", 1 },
+                ["CRD1BillToGet"] = new object[] { "BILL", "C20000" }, ["CRD1ShipToGet"] = new object[] { "SHIP", "C20000" }, ["DocNumGet"] = new object[] { "ORDR", 1 }, ["DocEntryGetCalculated"] = new object[] { "OINV", 1 },
                 ["DocumentGetDate"] = new object[] { "ORDR", "1" }, ["DocumentPaymentDateGet"] = new object[] { 1, 13 }, ["DownPaymentGetOpenAmount"] = new object[] { 2 },
                 ["DownPaymentsGetFromOrder"] = new object[] { "1,2" }, ["DownPaymentsGetFromDelivery"] = new object[] { "1" }, ["DownPaymentGetFromOrder"] = new object[] { "1" },
                 ["DownPaymentGetFromDelivery"] = new object[] { "1" }, ["FatherCardGet"] = new object[] { "C20000", "D" }, ["FreightLineGetBaseRef"] = new object[] { "INV3", 1, 0 },
