@@ -139,7 +139,7 @@ namespace Avalara.AvaTax.RestClient
         static StoredTransaction Find(string companyCode, string code, DocumentType type)
         {
             var company = ServiceState.Company(companyCode);
-            if (!ServiceState.Transactions.TryGetValue(Key(company.companyCode, (code ?? "").Trim(), type), out var stored) || stored.Result.type != type)
+            if (!ServiceState.Transactions.TryGetValue(Key(company.companyCode, (code ?? "").Trim(), type), out var stored))
                 throw new AvaTaxError("EntityNotFoundError", $"Transaction '{code}' of type {type} was not found in company {company.companyCode}.");
             return stored;
         }

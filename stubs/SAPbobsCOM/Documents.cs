@@ -433,19 +433,21 @@ namespace SAPbobsCOM
                 if (!e.Has("Status")) e.V["Status"] = "O";
         }
 
+        /// <summary>The fields of a partner address (CRD1) that a document's address (suffix S or B) takes.</summary>
+        internal static readonly string[] AddressFields = { "Street", "StreetNo", "Block", "Building", "City", "ZipCode", "County", "State", "Country" };
+
         /// <summary>As in the ERP, a document added without addresses takes the partner's default ship-to and bill-to.</summary>
         void PartnerAddresses()
         {
             var bp = Co.Select("SELECT \"ShipToDef\", \"BillToDef\" FROM \"OCRD\" WHERE \"CardCode\" = @p0", S("CardCode"))[0];
             var addr = H.Kid("Address").Current;
-            string[] fields = { "Street", "StreetNo", "Block", "Building", "City", "ZipCode", "County", "State", "Country" };
             foreach (var (side, code, def) in new[] { ("S", "ShipToCode", "ShipToDef"), ("B", "PayToCode", "BillToDef") })
             {
                 if (S(code) == "") H.V[code] = Cv.Str(bp[def]);
-                if (fields.Any(f => Cv.Str(addr.Get(f + side)) != "")) continue;
+                if (AddressFields.Any(f => Cv.Str(addr.Get(f + side)) != "")) continue;
                 var rows = Co.Select("SELECT * FROM \"CRD1\" WHERE \"CardCode\" = @p0 AND \"AdresType\" = @p1 AND \"Address\" = @p2", S("CardCode"), side, S(code));
                 if (rows.Count == 0) continue;
-                foreach (var f in fields)
+                foreach (var f in AddressFields)
                     if (rows[0].TryGetValue(f, out var v)) addr.Set(f + side, v);
             }
         }

@@ -249,7 +249,7 @@ namespace SAPbouiCOM
         /// </summary>
         public static Form OpenCancellation(Form original)
         {
-            if (!(original.Logic is DocumentLogic logic) || original.Mode != BoFormMode.fm_OK_MODE || logic.LoadedEntry <= 0
+            if (!(original.Logic is DocumentLogic logic) || logic.LoadedEntry <= 0
                 || (logic.Kind.ObjType != BoObjectTypes.oInvoices && logic.Kind.ObjType != BoObjectTypes.oCreditNotes))
                 throw new Exception("Cancel: the active form is not an added A/R invoice or credit memo");
             var app = original.Application;
@@ -569,7 +569,7 @@ namespace SAPbouiCOM
                 string name = Val(p, type == "S" ? "ShipToDef" : "BillToDef");
                 var rows = App.Db.Select("CRD1", Db.Where("CardCode", cardCode, "AdresType", type, "Address", name));
                 var a = rows.Count > 0 ? rows[0] : new Dictionary<string, string>();
-                foreach (var f in new[] { "Street", "StreetNo", "Block", "City", "ZipCode", "County", "State", "Country", "Building" })
+                foreach (var f in Documents.AddressFields)
                     SetIf(addr, f + type, Val(a, f));
             }
         }
