@@ -1631,9 +1631,10 @@ namespace Valrabex.AvataxLogic
                     }
                 }
 
-                foreach (int entry in entries)
+                foreach (var baseLine in info.BaseLines.Where(x => x.BaseType == 17 || x.BaseType == 15))
                 {
-                    fr = await ServiceLayer.Methods.Get(AvataxSettings.ServiceLayerSett, Globals.serviceLayerSession, $"SQLQueries('{queryName}')/List?baseEntry={entry}");
+                    queryName = baseLine.BaseType == 17 ? "DownPaymentsGetFromOrder" : "DownPaymentGetFromDelivery";
+                    fr = await ServiceLayer.Methods.Get(AvataxSettings.ServiceLayerSett, Globals.serviceLayerSession, $"SQLQueries('{queryName}')/List?baseEntry={baseLine.BaseEntry}");
                     if (!fr.succeed) return fr;
                     JObject jobj = JObject.Parse(fr.returnObject.ToString());
                     JArray downPayments = jobj["value"] as JArray;

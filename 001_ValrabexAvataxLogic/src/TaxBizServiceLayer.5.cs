@@ -350,7 +350,7 @@ namespace Valrabex.AvataxLogic
                                             // docAddresses, so when it runs here it also sees the
                                             // entry just added above for this base document. Each
                                             // base document is fetched at most once per call.
-                                            var sapAddress = findDocAddress.FirstOrDefault().Addresses.Where(x => x.CardCode == (string)line["ShipToCode"]).FirstOrDefault();
+                                            var sapAddress = findDocAddress.FirstOrDefault().Addresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.ShipTo && x.AddressName == (string)line["ShipToCode"]).FirstOrDefault();
 
                                             reqLine.addresses.shipTo = sapAddress.ToAddressLocation();
                                         }

@@ -221,7 +221,7 @@ namespace Valrabex.AvataxLogic
                                     reqLine.addresses.shipTo = req.lines.FirstOrDefault().addresses.shipTo;
                     }
 
-                    if (expense["BaseDocEntry"] != null)
+                    if (expense["BaseDocEntry"] != null && expense["BaseDocEntry"].Type != JTokenType.Null)
                         if (AvataxSettings.UseBaseShipToDocAddressForFreights && Convert.ToInt32(expense["BaseDocEntry"].ToString()) > 0 && Convert.ToInt32(expense["BaseDocType"].ToString()) > 0)
                         {
                             result = await DataServiceLayer.ShipToFromDocumentFreight(Convert.ToInt32(expense["BaseDocEntry"].ToString()), Convert.ToInt32(expense["BaseDocType"].ToString()), Convert.ToInt32(expense["BaseDocLine"].ToString()));

@@ -57,8 +57,8 @@ namespace Rentevio.AvataxEventService
                     int docEntry = DocEntryOf(type, cancel ? code.Substring(1) : code);
                     if (docEntry <= 0)
                     {
-                        // A code that no document of this type has: left as it is.
-                        Error.Logger.Info($"Avatax Event Service: no {Data.SapGetDocTypeStr(type)} for log code {code}");
+                        // A code whose number no calculated document of this type has: left as it is.
+                        Error.Logger.Info($"Avatax Event Service: no calculated {Data.SapGetDocTypeStr(type)} has the number of log code {code}");
                         skipped++;
                         continue;
                     }

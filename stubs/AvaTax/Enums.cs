@@ -21,10 +21,4 @@ namespace Avalara.AvaTax.RestClient
 
     /// <summary>Format of a certificate image.</summary>
     public enum CertificatePreviewType { Pdf }
-
-    /// <summary>Named by a using alias in the first commit's TaxBiz.9.cs; no value is used.</summary>
-    public enum BatchStatus { }
-
-    /// <summary>Named by a using alias in the first commit's TaxBiz.9.cs; no value is used.</summary>
-    public enum PaymentStatus { }
 }

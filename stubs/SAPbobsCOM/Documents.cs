@@ -233,7 +233,8 @@ namespace SAPbobsCOM
             }
             expenses += headerExpenses;
             double disc = Math.Round(lines * D("DiscPrcnt") / 100, 6);
-            double drawn = H.Kid("Dpm").Kept.Sum(d => Cv.Dbl(d.Get("Gross")));
+            // A draw given only by its amount (AmountToDraw, as both wizards set it) draws that amount gross.
+            double drawn = H.Kid("Dpm").Kept.Sum(d => Cv.Dbl(d.Get("Gross") ?? d.Get("DrawnSum")));
             double total = lines - disc + expenses + tax - drawn;
             H.V["DiscSum"] = disc;
             H.V["TotalExpns"] = headerExpenses;

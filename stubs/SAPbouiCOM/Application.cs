@@ -220,22 +220,6 @@ namespace SAPbouiCOM
             return bubble;
         }
 
-        internal bool RaiseRightClick(Form form, string itemUID, bool before)
-        {
-            var handlers = RightClickEvent;
-            if (handlers == null)
-                return true;
-            bool bubble = true;
-            foreach (RightClickEventHandler h in handlers.GetInvocationList())
-            {
-                var info = new ContextMenuInfo { FormUID = form.UniqueID, ItemUID = itemUID ?? "", BeforeAction = before };
-                h(ref info, out bool b);
-                if (!b)
-                    bubble = false;
-            }
-            return bubble;
-        }
-
         internal void RaiseApp(BoAppEventTypes type)
         {
             AppEvent?.Invoke(type);
@@ -384,24 +368,6 @@ namespace SAPbouiCOM
             else
                 list.Insert(Position, m);
             return m;
-        }
-
-        public void RemoveEx(string UniqueID)
-        {
-            var m = Find(UniqueID);
-            if (m == null)
-                throw new Exception("Menu - Not found: " + UniqueID);
-            Remove(m);
-        }
-
-        private bool Remove(MenuItem m)
-        {
-            if (list.Remove(m))
-                return true;
-            foreach (var x in list)
-                if (x.SubMenus.Remove(m))
-                    return true;
-            return false;
         }
 
         internal MenuItem Find(string uid)

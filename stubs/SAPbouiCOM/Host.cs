@@ -152,15 +152,6 @@ namespace SAPbouiCOM
             app.RaiseApp(eventType);
         }
 
-        /// <summary>Right-clicks an item (RightClickEvent before and after).</summary>
-        public void RightClick(Form form, string itemUID)
-        {
-            if (app.RaiseRightClick(form, itemUID, true))
-                app.RaiseRightClick(form, itemUID, false);
-        }
-
-        public List<StatusBarMessage> StatusBarMessages => app.StatusBar.Messages;
-
         public List<string> MessageBoxTexts => app.MessageBoxTexts;
 
         /// <summary>The value an item shows (caption for static texts and buttons).</summary>

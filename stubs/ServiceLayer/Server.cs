@@ -228,7 +228,6 @@ namespace ServiceLayerStandIn
                 case "GET Currencies": return (200, List(Entities.All(db, "OCRN", "CurrCode", Entities.Currency).Cast<JObject>(), req));
                 case "GET AdditionalExpenses": return (200, List(Entities.All(db, "OEXD", "ExpnsCode", Entities.AdditionalExpense).Cast<JObject>(), req));
                 case "POST JournalEntries": return JournalEntryAdd(req);
-                case "GET JournalEntries(k)": return (200, JournalEntry(IntKey(req)));
             }
 
             var set = DocSet.Find(req.Set);

@@ -57,8 +57,8 @@ namespace Valrabex.Tests
             Globals.serviceLayerSession = (Valrabex.ServiceLayer.Models.SessionData)Methods.GetConnection(AvataxSettings.ServiceLayerSett, null, login).Result.returnObject;
         }
 
-        /// <summary>A document (a draft is of an invoice) of C20000 (I001 2 x 100, I002 4 x 25) added through the DI API; returns its DocEntry.</summary>
-        private static int AddDocument(SAPbobsCOM.BoObjectTypes type)
+        /// <summary>A document (a draft is of an invoice) of C20000 (I001 2 x 100, I002 4 x 25) added through the DI API, each line then given to <paramref name="line"/> with its index; returns its DocEntry.</summary>
+        private static int AddDocument(SAPbobsCOM.BoObjectTypes type, Action<SAPbobsCOM.Documents, int> line = null)
         {
             var doc = (SAPbobsCOM.Documents)Globals.SBOCompany.GetBusinessObject(type);
             doc.CardCode = "C20000";
@@ -72,6 +72,7 @@ namespace Valrabex.Tests
                 doc.Lines.Quantity = qty;
                 doc.Lines.Price = price;
                 doc.Lines.TaxCode = "AVATAX";
+                line?.Invoke(doc, item == "I001" ? 0 : 1);
             }
             Assert.Equal(0, doc.Add());
             return int.Parse(Globals.SBOCompany.GetNewObjectKey());
@@ -170,12 +171,17 @@ namespace Valrabex.Tests
         }
 
         [Fact]
-        public async Task L11_the_wizard_copies_two_orders_into_one_invoice_with_tax_commits_it_and_closes_the_orders()
+        public async Task L11_the_wizard_copies_two_orders_into_one_invoice_with_tax_draws_their_down_payment_commits_it_and_closes_the_orders()
         {
             var (app, server) = Start("vx_sl_l11", 30013);
             using (server)
             {
                 int first = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders), second = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders);
+                var dp = (SAPbobsCOM.Documents)Globals.SBOCompany.GetBusinessObject(SAPbobsCOM.BoObjectTypes.oDownPayments);
+                dp.CardCode = "C20000";
+                (dp.Lines.ItemCode, dp.Lines.Quantity, dp.Lines.Price, dp.Lines.BaseType, dp.Lines.BaseEntry, dp.Lines.BaseLine) = ("I001", 1, 100, 17, first, 0);
+                Assert.Equal(0, dp.Add());
+                string payment = Globals.SBOCompany.GetNewObjectKey();
                 string xml = "<Application><forms><action type=\"add\"><form uid=\"DocGen\"><datasources><DataTables><DataTable Uid=\"dt\"><Columns>"
                     + string.Concat(new[] { "Result", "Created", "TargetDocNo", "Message" }.Select(c => "<Column Uid=\"" + c + "\"/>"))
                     + "</Columns></DataTable></DataTables></datasources><items><action type=\"add\"><item uid=\"lbl\" type=\"8\"/></action></items></form></action></forms></Application>";
@@ -193,6 +199,29 @@ namespace Valrabex.Tests
                 Assert.Equal(53.26, Number("SELECT \"U_VALRABEX_TAXSATAX\" FROM \"OINV\""), 2);
                 Assert.Equal(4L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"INV1\" WHERE \"BaseType\" = 17 AND \"BaseEntry\" IN (" + first + ", " + second + ")")));
                 Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"ORDR\" WHERE \"DocStatus\" = 'C'")));
+                // The first order's down payment is drawn.
+                Assert.Equal(100.0, Number("SELECT \"DrawnSum\" FROM \"INV9\" WHERE \"BaseAbs\" = " + payment), 2);
+                Assert.Equal(553.26, Number("SELECT \"DocTotal\" FROM \"OINV\""), 2);
+            }
+        }
+
+        [Fact]
+        public void A_return_request_line_ships_to_its_partner_address_from_an_order_base_and_a_freight_without_base_is_taxed()
+        {
+            var (app, server) = Start("vx_sl_base", 30017, "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_FrShtBD\" = 'Y'",
+                "UPDATE \"CRD1\" SET \"Street\" = '18 Technology Dr', \"City\" = 'Irvine', \"ZipCode\" = '92614', \"State\" = 'CA' WHERE \"Address\" = 'SHIP'");
+            using (server)
+            {
+                int order = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders);
+                int request = AddDocument(SAPbobsCOM.BoObjectTypes.oReturnRequest, (doc, i) =>
+                {
+                    (doc.Lines.BaseType, doc.Lines.BaseEntry, doc.Lines.BaseLine, doc.Lines.ShipToCode) = (17, order, i, "SHIP");
+                    doc.Lines.UserFields.Fields.Item("U_VALRABEX_SHPTYPE").Value = "ADDRESS";
+                    (doc.Expenses.ExpenseCode, doc.Expenses.LineTotal, doc.Expenses.TaxCode) = (1, 10, "AVATAX");
+                });
+                var fr = TaxBiz.CalculateAndSaveTax(request, SAPbobsCOM.BoObjectTypes.oReturnRequest, false, false, true, false, true, false, "", true, true);
+                Assert.True(fr.succeed, fr.error);
+                Assert.Equal(21.14, Number("SELECT \"U_VALRABEX_TAXSATAX\" FROM \"ORRR\""), 2);
             }
         }
 
