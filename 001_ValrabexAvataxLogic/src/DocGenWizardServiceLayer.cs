@@ -1631,10 +1631,10 @@ namespace Valrabex.AvataxLogic
                     }
                 }
 
-                foreach (var baseLine in info.BaseLines.Where(x => x.BaseType == 17 || x.BaseType == 15))
+                foreach (var (baseType, baseEntry) in info.BaseLines.Where(x => x.BaseType == 17 || x.BaseType == 15).Select(x => (x.BaseType, x.BaseEntry)).Distinct())
                 {
-                    queryName = baseLine.BaseType == 17 ? "DownPaymentsGetFromOrder" : "DownPaymentGetFromDelivery";
-                    fr = await ServiceLayer.Methods.Get(AvataxSettings.ServiceLayerSett, Globals.serviceLayerSession, $"SQLQueries('{queryName}')/List?baseEntry={baseLine.BaseEntry}");
+                    queryName = baseType == 17 ? "DownPaymentsGetFromOrder" : "DownPaymentGetFromDelivery";
+                    fr = await ServiceLayer.Methods.Get(AvataxSettings.ServiceLayerSett, Globals.serviceLayerSession, $"SQLQueries('{queryName}')/List?baseEntry={baseEntry}");
                     if (!fr.succeed) return fr;
                     JObject jobj = JObject.Parse(fr.returnObject.ToString());
                     JArray downPayments = jobj["value"] as JArray;

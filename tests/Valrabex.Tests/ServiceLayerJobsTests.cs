@@ -57,8 +57,8 @@ namespace Valrabex.Tests
             Globals.serviceLayerSession = (Valrabex.ServiceLayer.Models.SessionData)Methods.GetConnection(AvataxSettings.ServiceLayerSett, null, login).Result.returnObject;
         }
 
-        /// <summary>A document (a draft is of an invoice) of C20000 (I001 2 x 100, I002 4 x 25) added through the DI API, each line then given to <paramref name="line"/> with its index; returns its DocEntry.</summary>
-        private static int AddDocument(SAPbobsCOM.BoObjectTypes type, Action<SAPbobsCOM.Documents, int> line = null)
+        /// <summary>A document (a draft is of an invoice) of C20000 (I001 2 x 100, I002 4 x 25) added through the DI API after <paramref name="more"/> has filled in the rest; returns its DocEntry.</summary>
+        private static int AddDocument(SAPbobsCOM.BoObjectTypes type, Action<SAPbobsCOM.Documents> more = null)
         {
             var doc = (SAPbobsCOM.Documents)Globals.SBOCompany.GetBusinessObject(type);
             doc.CardCode = "C20000";
@@ -72,8 +72,8 @@ namespace Valrabex.Tests
                 doc.Lines.Quantity = qty;
                 doc.Lines.Price = price;
                 doc.Lines.TaxCode = "AVATAX";
-                line?.Invoke(doc, item == "I001" ? 0 : 1);
             }
+            more?.Invoke(doc);
             Assert.Equal(0, doc.Add());
             return int.Parse(Globals.SBOCompany.GetNewObjectKey());
         }
@@ -213,10 +213,14 @@ namespace Valrabex.Tests
             using (server)
             {
                 int order = AddDocument(SAPbobsCOM.BoObjectTypes.oOrders);
-                int request = AddDocument(SAPbobsCOM.BoObjectTypes.oReturnRequest, (doc, i) =>
+                int request = AddDocument(SAPbobsCOM.BoObjectTypes.oReturnRequest, doc =>
                 {
-                    (doc.Lines.BaseType, doc.Lines.BaseEntry, doc.Lines.BaseLine, doc.Lines.ShipToCode) = (17, order, i, "SHIP");
-                    doc.Lines.UserFields.Fields.Item("U_VALRABEX_SHPTYPE").Value = "ADDRESS";
+                    for (int i = 0; i < doc.Lines.Count; i++)
+                    {
+                        doc.Lines.SetCurrentLine(i);
+                        (doc.Lines.BaseType, doc.Lines.BaseEntry, doc.Lines.BaseLine, doc.Lines.ShipToCode) = (17, order, i, "SHIP");
+                        doc.Lines.UserFields.Fields.Item("U_VALRABEX_SHPTYPE").Value = "ADDRESS";
+                    }
                     (doc.Expenses.ExpenseCode, doc.Expenses.LineTotal, doc.Expenses.TaxCode) = (1, 10, "AVATAX");
                 });
                 var fr = TaxBiz.CalculateAndSaveTax(request, SAPbobsCOM.BoObjectTypes.oReturnRequest, false, false, true, false, true, false, "", true, true);
