@@ -122,7 +122,8 @@ namespace Valrabex.AvataxLogic
 
                 if (fr.succeed)
                 {
-                    SetValidatedAddress(form, fr.returnObject as AddressResolutionModel);
+                    if (!SetValidatedAddress(form, fr.returnObject as AddressResolutionModel))
+                        return false;
                     Globals.SBOApplication.StatusBar.SetText("Address validation completed", SAPbouiCOM.BoMessageTime.bmt_Long, SAPbouiCOM.BoStatusBarMessageType.smt_Success);
                 }
                 else
@@ -139,7 +140,7 @@ namespace Valrabex.AvataxLogic
                 return false;
             }
         }
-        private static void SetValidatedAddress(SAPbouiCOM.Form form, AddressResolutionModel resp)
+        private static bool SetValidatedAddress(SAPbouiCOM.Form form, AddressResolutionModel resp)
         {
             try
             {
@@ -149,7 +150,7 @@ namespace Valrabex.AvataxLogic
                 {
                     FH_AddressValidation fh = new FH_AddressValidation();
                     if (!fh.Validate(resp))
-                        return;
+                        return false;
                 }
 
 
@@ -303,10 +304,12 @@ namespace Valrabex.AvataxLogic
                         oItem.String = fullAddress;
                         break;
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Globals.LogError(ex, true);
+                return false;
             }
         }
         #endregion
@@ -341,7 +344,8 @@ namespace Valrabex.AvataxLogic
 
                 if (fr.succeed)
                 {
-                    SetValidatedAddressAIS(form, fr.returnObject as AddressResolutionModel);
+                    if (!SetValidatedAddressAIS(form, fr.returnObject as AddressResolutionModel))
+                        return false;
                     Globals.SBOApplication.StatusBar.SetText("Address validation completed", SAPbouiCOM.BoMessageTime.bmt_Long, SAPbouiCOM.BoStatusBarMessageType.smt_Success);
                 }
                 else
