@@ -235,10 +235,24 @@ namespace Valrabex.Tests
             var (app, server) = Start("vx_sl_l12", 30014);
             using (server)
             {
-                var fr = await Valrabex.AvataxLogic.Biz.Drafts.DraftPostAsDocumentSL(AddDocument(SAPbobsCOM.BoObjectTypes.oDrafts));
+                // The draft draws two down payments.
+                var payments = new[] { 50, 30 }.Select(amount =>
+                {
+                    var dp = (SAPbobsCOM.Documents)Globals.SBOCompany.GetBusinessObject(SAPbobsCOM.BoObjectTypes.oDownPayments);
+                    (dp.CardCode, dp.Lines.ItemCode, dp.Lines.Quantity, dp.Lines.Price) = ("C20000", "I001", 1, amount);
+                    Assert.Equal(0, dp.Add());
+                    return int.Parse(Globals.SBOCompany.GetNewObjectKey());
+                }).ToList();
+                var fr = await Valrabex.AvataxLogic.Biz.Drafts.DraftPostAsDocumentSL(AddDocument(SAPbobsCOM.BoObjectTypes.oDrafts, doc =>
+                {
+                    (doc.DownPaymentsToDraw.DocEntry, doc.DownPaymentsToDraw.AmountToDraw) = (payments[0], 50);
+                    doc.DownPaymentsToDraw.Add();
+                    (doc.DownPaymentsToDraw.DocEntry, doc.DownPaymentsToDraw.AmountToDraw) = (payments[1], 30);
+                }));
                 Assert.True(fr.succeed, fr.error);
                 Assert.Equal("C20000", Scalar("SELECT \"CardCode\" FROM \"OINV\" WHERE \"DocEntry\" = " + fr.returnObject));
                 Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"INV1\"")));
+                Assert.Equal(80.0, Number("SELECT SUM(\"DrawnSum\") FROM \"INV9\""), 2);
                 Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"ODRF\"")));
             }
         }

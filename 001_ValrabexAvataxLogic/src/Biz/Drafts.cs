@@ -62,12 +62,10 @@ namespace Valrabex.AvataxLogic.Biz
                 foreach (var item in dpmsToDraw)
                 {
                     List<string> itemProperties = new List<string> { };
-                    foreach (JObject content in dpmsToDraw.Children<JObject>())
-                        foreach (JProperty prop in content.Properties())
-                            itemProperties.Add(prop.Name);
+                    foreach (JProperty prop in item.Children<JProperty>())
+                        itemProperties.Add(prop.Name);
 
-                    // The names come from every entry, so an entry without one of them gives a
-                    // null item[p] and throws.
+                    // The names come from this entry only, so each item[p] is present.
                     foreach (string p in itemProperties)
                         if (!keepProperties.Contains(p))
                             item[p].Parent.Remove();
