@@ -138,7 +138,9 @@ namespace Valrabex.Tests
                 Assert.Equal((int)(await CustomerFind("C20000"))["id"], (int)(JToken)fr.returnObject);
                 Assert.Equal(new[] { "New York", "Texas" }, (await CustomerFind("C20000"))["ship_to_states"].Select(s => (string)s["name"]));
 
-                await CertCaptureClient.AddressesAdd("C20000", "shiptostates", "ship_to_states=" + Uri.EscapeDataString("[{\"name\":\"California\"}]"));
+                fr = await CertCaptureClient.AddressesAdd("C20000", "shiptostates", "ship_to_states=" + Uri.EscapeDataString("[{\"name\":\"California\"}]"));
+                Assert.True(fr.succeed, fr.error);
+                Assert.False((await CertCaptureClient.AddressesAdd("NOBODY", "shiptostates", "ship_to_states=" + Uri.EscapeDataString("[{\"name\":\"California\"}]"))).succeed);
                 Assert.Equal(new[] { "New York", "Texas", "California" }, (await CustomerFind("C20000"))["ship_to_states"].Select(s => (string)s["name"]));
 
                 fr = await CertCaptureClient.CustomerShipTosAdd("NOBODY", (JArray)shipTo.returnObject);

@@ -483,8 +483,8 @@ namespace Valrabex.AvataxLogic.CertCapture
         }
 
         /// <summary>
-        /// Always returns a default FunctionResult, success or failure; the response body is read
-        /// but never inspected.
+        /// Marks the FunctionResult succeeded or failed from the status code and the response
+        /// body's "error" field.
         /// </summary>
         public static async System.Threading.Tasks.Task<FunctionResult> AddressesAdd(String customerId, String endPoint, String data)
         {
@@ -502,10 +502,30 @@ namespace Valrabex.AvataxLogic.CertCapture
 
                 responseBody = await response.Content.ReadAsStringAsync();
 
+                JObject jResponse = JObject.Parse(responseBody);
+
+                if (response.IsSuccessStatusCode)
+                {
+                    if (jResponse.ContainsKey("error"))
+                    {
+                        ret.SetFailed(((object)jResponse["error"]).ToString());
+                    }
+                    else
+                    {
+                        ret.SetSucceed();
+                    }
+                }
+                else
+                {
+                    ret.SetFailed(string.Format("CertCapture API error. Http code: {0}. Desc: {1}", response.StatusCode.ToString(), jResponse["error"]));
+                }
+
                 return ret;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Globals.LogError(ex, true);
+                ret.SetFailed(ex);
                 return ret;
             }
         }
