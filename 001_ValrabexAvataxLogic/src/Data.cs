@@ -1281,10 +1281,10 @@ namespace Valrabex.AvataxLogic
 
                     lastCode = rds.Fields.Item("Code").Value.ToString().Trim();
 
-                    coll.Add(tax);
-
                     rds.MoveNext();
                 }
+
+                if (tax != null) coll.Add(tax);
 
                 result.SetSucceed(coll);
                 return result;
