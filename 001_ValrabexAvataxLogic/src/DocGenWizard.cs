@@ -74,6 +74,15 @@ namespace Valrabex.AvataxLogic
                 if (!functionResult.succeed)
                 {
                     process.LabelStatus.Caption = lbl + "Error loading freights. " + functionResult.error;
+                    foreach (DocGenBaseDocModel d in process.BaseDocs)
+                    {
+                        if (!d.Processed)
+                        {
+                            d.Processed = true;
+                            d.ProcessSucceed = false;
+                            d.ProcessMessage = functionResult.error;
+                        }
+                    }
                     return false;
                 }
 
@@ -150,23 +159,38 @@ namespace Valrabex.AvataxLogic
                                 process.LabelStatus.Caption = lbl + "Setting header from base " + process.BaseDocs[a].DocType.ToString() + " " + process.BaseDocs[a].Doc.DocNum.ToString();
 
                                 if (!SetTargetHeader(targetParams, targetDoc, process.BaseDocs[a]))
+                                {
+                                    process.BaseDocs[a].Processed = true;
                                     return false;
+                                }
 
                                 if (!SetDocumentDates(targetParams, targetDoc, process.BaseDocs[a]))
+                                {
+                                    process.BaseDocs[a].Processed = true;
                                     return false;
+                                }
 
                                 if (!CopyHeader(process, targetParams, targetDoc, process.BaseDocs[a]))
+                                {
+                                    process.BaseDocs[a].Processed = true;
                                     return false;
+                                }
 
                                 if (AvataxSettings.UseAISadd)
                                 {
                                     if (!CopyAddressExtensionAIS(process.BaseDocs[a].Doc, targetDoc))
+                                    {
+                                        process.BaseDocs[a].Processed = true;
                                         return false;
+                                    }
                                 }
                                 else
                                 {
                                     if (!CopyAddressExtension(process.BaseDocs[a].Doc, targetDoc))
+                                    {
+                                        process.BaseDocs[a].Processed = true;
                                         return false;
+                                    }
                                 }
                             }
                             else
@@ -1682,6 +1706,8 @@ namespace Valrabex.AvataxLogic
                     try
                     {
                         baseDoc = process.BaseDocs[i].Doc;
+                        vatTotal = 0;
+                        freightTotal = 0;
 
                         for (z = 0; z <= baseDoc.Expenses.Count - 1; z++)
                         {

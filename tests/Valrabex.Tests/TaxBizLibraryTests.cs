@@ -54,6 +54,14 @@ namespace Valrabex.Tests
             return int.Parse(Globals.SBOCompany.GetNewObjectKey());
         }
 
+        /// <summary>A freight of the given amount, not taxed by AvaTax.</summary>
+        private static void Freight(Documents doc, double amount)
+        {
+            doc.Expenses.ExpenseCode = 1;
+            doc.Expenses.LineTotal = amount;
+            doc.Expenses.TaxCode = "EX";
+        }
+
         private static AvaTaxClient Client()
         {
             return (AvaTaxClient)AvataxCommon.AvataxClientGet().returnObject;
@@ -171,9 +179,10 @@ namespace Valrabex.Tests
         public void L10_the_wizard_copies_two_orders_into_one_taxed_committed_invoice_and_closes_them()
         {
             var app = Start("vx_lib_dgw");
-            int first = AddDocument(BoObjectTypes.oOrders);
-            int second = AddDocument(BoObjectTypes.oOrders, qty1: 1);
+            int first = AddDocument(BoObjectTypes.oOrders, d => Freight(d, 10));
+            int second = AddDocument(BoObjectTypes.oOrders, d => Freight(d, 20), qty1: 1);
             var process = Orders(app, first, second);
+            process.UpdateUDFsFromBaseDocs = true;
             DateTime start = DateTime.UtcNow;
 
             Assert.True(new DocGenWizard().Process(Invoice(), process));
@@ -186,6 +195,8 @@ namespace Valrabex.Tests
             Assert.Equal(44.39, Number("SELECT \"VatSum\" FROM \"OINV\""), 2);
             Assert.Equal(44.39, Number("SELECT SUM(\"ExtTaxSum\") FROM \"INV4\""), 2);
             Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"ORDR\" WHERE \"DocStatus\" = 'C'")));
+            // Each order keeps its own freight total.
+            Assert.Equal(20, Number("SELECT \"U_VALRABEX_FGTCHR\" FROM \"ORDR\" WHERE \"DocEntry\" = " + second), 2);
 
             string docNum = process.BaseDocs[0].TargetDocNo.ToString();
             Assert.Equal(Convert.ToString(Scalar("SELECT \"DocNum\" FROM \"OINV\"")), docNum);
