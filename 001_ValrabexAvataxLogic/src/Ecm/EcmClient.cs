@@ -349,13 +349,22 @@ namespace Valrabex.AvataxLogic.Ecm
                 Globals.LogError(ex, false);
                 var error = ex.error.error.details.FirstOrDefault();
                 // The description's last character is dropped before parsing as JSON. A
-                // description that does not parse after this throws out of the catch block, and
-                // the general handler below does not catch it.
-                var json = JObject.Parse(error.description.Substring(0, error.description.Length - 1));
+                // description that is missing or does not parse after this falls back to the
+                // message and description text below.
+                JObject json = null;
+                try
+                {
+                    if (!string.IsNullOrEmpty(error?.description))
+                        json = JObject.Parse(error.description.Substring(0, error.description.Length - 1));
+                }
+                catch (System.Exception)
+                {
+                    json = null;
+                }
                 if (json != null && json["error"] != null)
                     ret.SetFailed(json["error"].ToString());
                 else
-                    ret.SetFailed(ex.error.error.details.FirstOrDefault().message + " - " + ex.error.error.details.FirstOrDefault().description);
+                    ret.SetFailed(error?.message + " - " + error?.description);
                 return ret;
             }
             catch (System.Exception ex)
