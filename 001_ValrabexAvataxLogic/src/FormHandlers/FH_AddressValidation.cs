@@ -138,11 +138,11 @@ namespace Valrabex.AvataxLogic.FormHandlers
                 // method returns false.
                 var va = res.validatedAddresses[0];
 
-                // Each field is read with ToString(), so a null line2, line3 or coordinate throws
-                // and ends in the catch below with false.
+                // Each field is read with ToString(); line2 and line3 may be absent and are written
+                // empty, while a null coordinate throws and ends in the catch below with false.
                 oDt.SetValue("line1", 0, va.line1.ToString());
-                oDt.SetValue("line2", 0, va.line2.ToString());
-                oDt.SetValue("line3", 0, va.line3.ToString());
+                oDt.SetValue("line2", 0, va.line2?.ToString() ?? "");
+                oDt.SetValue("line3", 0, va.line3?.ToString() ?? "");
                 oDt.SetValue("zip", 0, va.postalCode.ToString());
                 oDt.SetValue("city", 0, va.city.ToString());
                 oDt.SetValue("region", 0, va.region.ToString());
