@@ -98,6 +98,11 @@ namespace Valrabex.Tests
             Assert.Equal(2, Newtonsoft.Json.Linq.JObject.Parse((string)dt.GetValue("request", 0))["lines"].Count());
             Assert.Equal("", app.Host.GetValue(form, "atxCalc"));
             Assert.Equal(BoFormMode.fm_ADD_MODE, form.Mode);
+
+            // A second preview while the first is open shows the changed document.
+            app.Host.SetCell(form, "38", "11", 1, "3");
+            app.Host.Click(form, "btnPrevTax");
+            Assert.Equal("35.51", app.Forms.Item("VALRABEX_ATX_TAXPRE").DataSources.DataTables.Item("dt").GetValue("tax", 0));
         }
 
         [Fact]

@@ -17,8 +17,10 @@ namespace Valrabex.AvataxLogic.FormHandlers
             Form oForm;
             try
             {
-                // When the preview is already open it is only brought to the front, and the data
-                // passed in is not written to it.
+                // When the preview is already open it is closed, so that it is loaded again below
+                // and the data passed in is written to it.
+                oForm = Globals.SBOApplication.Forms.Item(formid);
+                oForm.Close();
                 oForm = Globals.SBOApplication.Forms.Item(formid);
                 oForm.Visible = true;
             }
