@@ -58,9 +58,9 @@ namespace Valrabex.AvataxLogic
                     && !itemEvent.InnerEvent)
                 {
                     var taxField = (EditText)f.Items.Item("atxComCod").Specific; 
-                    // An empty CompanyCode clears the field, as happens before any
-                    // choose-from-list selection sets it.
-                    taxField.Value = CompanyCode;
+                    // An empty company code on this form's partner clears the field.
+                    var cardCode = f.DataSources.DBDataSources.Item(Data.SapFormGetMainDatatable(f.TypeEx)).GetValue("CardCode", 0).Trim();
+                    taxField.Value = AvataxSettings.UseCompanyCodeFromUDF ? (Data.BpGetField("U_VALRABEX_ATCOMCOD", cardCode) ?? "") : "";
                     return;
                 }
 
