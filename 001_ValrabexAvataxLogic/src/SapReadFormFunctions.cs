@@ -248,9 +248,9 @@ namespace Valrabex.AvataxLogic
 
                 double DocVatSum = Convert.ToDouble(docDbSource.GetValue("VatSum", 0));
 
-                // This is an exact floating-point comparison of two converted values, so a
-                // rounding difference also returns 0.
-                if (DocVatSum == TotalVatSum)
+                // Both values are compared as decimals, so binary rounding noise from the double
+                // sum does not cause a mismatch.
+                if (Convert.ToDecimal(DocVatSum) == Convert.ToDecimal(TotalVatSum))
                     return TotalVatSum;
                 else
                     return 0;
@@ -431,9 +431,8 @@ namespace Valrabex.AvataxLogic
                 doc.CurrencySource = hds.GetValue("CurSource", 0).Trim().ToUpper();
                 doc.NumAtCard = hds.GetValue("NumAtCard", 0).Trim();
                 doc.DocStatus = hds.GetValue("DocStatus", 0).Trim(); // DraftKey is for AR Invoice, DocStatus is for Orders and Quote. It's C or O.
-                // Convert.ToDecimal uses the current culture here, while the tax amounts further
-                // down are parsed with the invariant culture.
-                doc.DocRate = Convert.ToDecimal(hds.GetValue("DocRate", 0).Trim());
+                // Parsed with the invariant culture, like the tax amounts further down.
+                doc.DocRate = Convert.ToDecimal(hds.GetValue("DocRate", 0).Trim(), CultureInfo.InvariantCulture);
 
                 doc.IsDropShipUDF = (hds.GetValue("U_VALRABEX_DROPSHIP", 0).Trim().ToUpper() == "Y");
                 doc.TaxIncludedUDF = (hds.GetValue("U_VALRABEX_TAXINCL", 0).Trim().ToUpper() == "Y");
@@ -446,16 +445,16 @@ namespace Valrabex.AvataxLogic
                 doc.ShipToLocation = hds.GetValue("U_VALRABEX_STLOCATION", 0).Trim();
 
                 // Discounts
-                doc.DiscPrcnt = Convert.ToDecimal(hds.GetValue("DiscPrcnt", 0).Trim().ToUpper());
-                doc.DiscSum = Convert.ToDecimal(hds.GetValue("DiscSum", 0).Trim().ToUpper());
+                doc.DiscPrcnt = Convert.ToDecimal(hds.GetValue("DiscPrcnt", 0).Trim().ToUpper(), CultureInfo.InvariantCulture);
+                doc.DiscSum = Convert.ToDecimal(hds.GetValue("DiscSum", 0).Trim().ToUpper(), CultureInfo.InvariantCulture);
 
                 // Down payment percent and amount exist only on down payment documents and stay at
                 // their defaults for other types.
                 switch (form.TypeEx)
                 {
                     case "65300":
-                        doc.DpmPrcnt = Convert.ToDecimal(hds.GetValue("DpmPrcnt", 0).Trim().ToUpper());
-                        doc.DpmAmnt = Convert.ToDecimal(hds.GetValue("DpmAmnt", 0).Trim().ToUpper());
+                        doc.DpmPrcnt = Convert.ToDecimal(hds.GetValue("DpmPrcnt", 0).Trim().ToUpper(), CultureInfo.InvariantCulture);
+                        doc.DpmAmnt = Convert.ToDecimal(hds.GetValue("DpmAmnt", 0).Trim().ToUpper(), CultureInfo.InvariantCulture);
                         break;
                 }
 

@@ -121,12 +121,14 @@ namespace Valrabex.Tests
             var form = app.Host.OpenForm("139", 1);
             app.Host.SetCell(form, "38", "11", 1, "3");
             app.Host.Click(form, "1");
-            Assert.Equal(35.51, Convert.ToDouble(Scalar("SELECT \"VatSum\" FROM \"ORDR\"")), 2);
-            Assert.Equal(6L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"RDR4\"")));
+            // The lines' tax adds up to the header's, so the update keeps the tax as it stands.
+            Assert.Equal(26.63, Convert.ToDouble(Scalar("SELECT \"VatSum\" FROM \"ORDR\"")), 2);
 
             // "Calculate tax" on the saved order reloads it through find mode.
             app.Host.Click(form, "btnCalcTax");
             Assert.Equal("35.51", app.Host.GetValue(form, "27"));
+            Assert.Equal(35.51, Convert.ToDouble(Scalar("SELECT \"VatSum\" FROM \"ORDR\"")), 2);
+            Assert.Equal(6L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM \"RDR4\"")));
         }
 
         [Fact]
