@@ -487,15 +487,15 @@ namespace Valrabex.AvataxLogic
                     if (line.addresses.shipTo.country == "US" && line.addresses.shipTo.region != "CO")
                     {
                         //if first line has ship to as CO, we are ok....
-                        if (createTransactionModel.addresses.shipTo.region == "CO" && createTransactionModel.addresses.shipTo.country == "US")
+                        if (createTransactionModel.addresses.shipTo != null && createTransactionModel.addresses.shipTo.region == "CO" && createTransactionModel.addresses.shipTo.country == "US")
                         {
                             line.addresses.shipTo = createTransactionModel.addresses.shipTo;
                         }
                         else
                         {
                             //if lines has a line with CO ship to, override line ship to
-                            if (createTransactionModel.lines.Count(x => x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") > 0)
-                                line.addresses.shipTo = createTransactionModel.lines.Where(x => x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US").FirstOrDefault().addresses.shipTo;
+                            if (createTransactionModel.lines.Count(x => x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") > 0)
+                                line.addresses.shipTo = createTransactionModel.lines.Where(x => x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US").FirstOrDefault().addresses.shipTo;
                         }
                     }
                 }
