@@ -109,10 +109,10 @@ namespace Valrabex.AvataxLogic
                         line.addresses.shipFrom = req.addresses.shipFrom;
                     }
 
-                    // The assignments below write into this shipFrom object, which can be the
-                    // cached warehouse address or the header ship-from. The location code set here
-                    // is therefore visible to later lines that share the same object.
+                    // The assignments below write into a copy of the cached warehouse address or
+                    // the header ship-from, so the location code set here stays with this line.
                     if (line.addresses.shipFrom == null) { line.addresses.shipFrom = new AddressLocationInfo(); } //Avalara Comm: This is a backup if needed
+                    else { line.addresses.shipFrom = AddressLocationCopy(line.addresses.shipFrom); }
 
                     //Avalara Comm: The ShipFrom LocationCode on document is given priority
                     if (!string.IsNullOrEmpty(doc.UserFields.Fields.Item("U_VALRABEX_SFLOCATION").Value.ToString()))
@@ -465,7 +465,7 @@ namespace Valrabex.AvataxLogic
                         //Avalara Comm: Document line flag overrides (this also is the replacment solution for A/R Invoices if we can't use BP codes)
                         if (!string.IsNullOrEmpty(doc.Lines.UserFields.Fields.Item("U_VALRABEX_STLOCATION").Value.ToString()))
                         {
-                            if (line.addresses.shipTo == null) line.addresses.shipTo = new AddressLocationInfo();
+                            line.addresses.shipTo = AddressLocationCopy(line.addresses.shipTo) ?? new AddressLocationInfo();
                             line.addresses.shipTo.locationCode = doc.Lines.UserFields.Fields.Item("U_VALRABEX_STLOCATION").Value.ToString();
                         }
 
@@ -490,10 +490,9 @@ namespace Valrabex.AvataxLogic
                             {
                                 // A new object replaces the existing ship-to so that the UDF
                                 // values do not overwrite the shared header ship-to. A null
-                                // ship-to is left as it is, so the assignments below would then
-                                // fail.
-                                if (line.addresses.shipTo != null) //If something there previously, reset it.
-                                    line.addresses.shipTo = new AddressLocationInfo();
+                                // ship-to is also replaced by a new object.
+                                //If something there previously, reset it.
+                                line.addresses.shipTo = new AddressLocationInfo();
 
                                 try { line.addresses.shipTo.line1 = doc.Lines.UserFields.Fields.Item(AvataxSettings.AddressUdfLine).Value.ToString(); }
                                 catch (Exception) { fr.SetFailed(string.Format("UDF not found at line level for address line: {0}", AvataxSettings.AddressUdfLine)); return fr; }
@@ -517,6 +516,7 @@ namespace Valrabex.AvataxLogic
                         // AvaTax resolves the address from the location code alone.
                         if (AvataxSettings.DoNotSendShipToIfLocationProvided && line.addresses.shipTo != null && !string.IsNullOrEmpty(line.addresses.shipTo.locationCode))
                         {
+                            line.addresses.shipTo = AddressLocationCopy(line.addresses.shipTo);
                             line.addresses.shipTo.city = "";
                             line.addresses.shipTo.country = "";
                             line.addresses.shipTo.postalCode = "";
@@ -676,7 +676,7 @@ namespace Valrabex.AvataxLogic
                         //Avalara Comm: Document line flag overrides (this also is the replacment solution for A/R Invoices if we can't use BP codes)
                         if (!string.IsNullOrEmpty(doc.Lines.UserFields.Fields.Item("U_VALRABEX_STLOCATION").Value.ToString()))
                         {
-                            if (line.addresses.shipTo == null) line.addresses.shipTo = new AddressLocationInfo();
+                            line.addresses.shipTo = AddressLocationCopy(line.addresses.shipTo) ?? new AddressLocationInfo();
                             line.addresses.shipTo.locationCode = doc.Lines.UserFields.Fields.Item("U_VALRABEX_STLOCATION").Value.ToString();
                         }
 
@@ -693,7 +693,7 @@ namespace Valrabex.AvataxLogic
                             // negative.
                             line.amount = Convert.ToDecimal(doc.Lines.UserFields.Fields.Item("U_VALRABEX_ATXUPWT").Value.ToString());
                             if (line.quantity < 0)
-                                line.amount = line.amount * -1;
+                                line.amount = Math.Abs(line.amount);
                         }
 
                         //Avalara Comm: If a value has been entered on line, assume it is intentional and we use that instead.
@@ -812,6 +812,24 @@ namespace Valrabex.AvataxLogic
                 // The recordset is released on every exit, including the early failure returns.
                 Globals.ReleaseObject(rs);
             }
+        }
+
+        internal static AddressLocationInfo AddressLocationCopy(AddressLocationInfo source)
+        {
+            if (source == null) return null;
+            return new AddressLocationInfo
+            {
+                locationCode = source.locationCode,
+                line1 = source.line1,
+                line2 = source.line2,
+                line3 = source.line3,
+                city = source.city,
+                region = source.region,
+                country = source.country,
+                postalCode = source.postalCode,
+                latitude = source.latitude,
+                longitude = source.longitude
+            };
         }
     }
 }

@@ -95,6 +95,8 @@ namespace Valrabex.AvataxLogic
                     // neither a warehouse nor a document ship-from exists.
                     if (reqLine.addresses.shipFrom == null)
                         reqLine.addresses.shipFrom = new AddressLocationInfo();
+                    else
+                        reqLine.addresses.shipFrom = TaxBiz.AddressLocationCopy(reqLine.addresses.shipFrom);
 
                     // Location codes are applied document level first, then line level, so a
                     // non-empty line value wins.
@@ -105,9 +107,9 @@ namespace Valrabex.AvataxLogic
                     if (line["U_VALRABEX_SFLOCATION"] != null && !string.IsNullOrEmpty(line["U_VALRABEX_SFLOCATION"].ToString()))
                         reqLine.addresses.shipFrom.locationCode = line["U_VALRABEX_SFLOCATION"].ToString();
 
-                    // shipTo shares the request's object, not a copy, so setting locationCode on
-                    // it below also changes the document-level address and every line that shares
-                    // it.
+                    // shipTo shares the request's object, not a copy; a line-level location code
+                    // or blanking below works on a copy, so the document-level address and the
+                    // other lines keep theirs.
                     reqLine.addresses.shipTo = req.addresses.shipTo;
 
                     #region VAT Europe Integration
@@ -429,7 +431,7 @@ namespace Valrabex.AvataxLogic
                         // From Line Leve
                         if (line["U_VALRABEX_STLOCATION"] != null && !string.IsNullOrEmpty(line["U_VALRABEX_STLOCATION"].ToString()))
                         {
-                            if (reqLine.addresses.shipTo == null) reqLine.addresses.shipTo = new AddressLocationInfo();
+                            reqLine.addresses.shipTo = TaxBiz.AddressLocationCopy(reqLine.addresses.shipTo) ?? new AddressLocationInfo();
                             reqLine.addresses.shipTo.locationCode = line["U_VALRABEX_STLOCATION"].ToString();
                         }
 
@@ -449,7 +451,7 @@ namespace Valrabex.AvataxLogic
                             if (string.IsNullOrEmpty(AvataxSettings.UseAddressFromUdfUdfFlag) ||
                                 !string.IsNullOrEmpty(docJson[AvataxSettings.UseAddressFromUdfUdfFlag].ToString().Trim()))
                             {
-                                if (reqLine.addresses.shipTo != null) reqLine.addresses.shipTo = new AddressLocationInfo();
+                                reqLine.addresses.shipTo = new AddressLocationInfo();
                                 if (reqLine.addresses.shipTo != null) reqLine.addresses.shipTo = new AddressLocationInfo();
 
                                 // Each address UDF must exist on the line. The first missing one
@@ -496,6 +498,7 @@ namespace Valrabex.AvataxLogic
                         if (AvataxSettings.DoNotSendShipToIfLocationProvided &&
                             reqLine.addresses.shipTo != null && !string.IsNullOrEmpty(reqLine.addresses.shipTo.locationCode))
                         {
+                            reqLine.addresses.shipTo = TaxBiz.AddressLocationCopy(reqLine.addresses.shipTo);
                             reqLine.addresses.shipTo.city = "";
                             reqLine.addresses.shipTo.country = "";
                             reqLine.addresses.shipTo.postalCode = "";
@@ -614,7 +617,7 @@ namespace Valrabex.AvataxLogic
                             // Service lines carry quantity 1 (or -1), so the stored value is used
                             // directly as the line amount, not multiplied by a quantity.
                             reqLine.amount = Convert.ToDecimal(line["U_VALRABEX_ATXUPWT"].ToString());
-                            if (reqLine.quantity < 0) reqLine.amount *= -1;//credit note
+                            if (reqLine.quantity < 0) reqLine.amount = Math.Abs(reqLine.amount);//credit note
                         }
 
                         if (reqLine.addresses.shipFrom == null) reqLine.addresses.shipFrom = new AddressLocationInfo();
@@ -635,7 +638,7 @@ namespace Valrabex.AvataxLogic
                         // From Line Leve
                         if (line["U_VALRABEX_STLOCATION"] != null && !string.IsNullOrEmpty(line["U_VALRABEX_STLOCATION"].ToString()))
                         {
-                            if (reqLine.addresses.shipTo == null) reqLine.addresses.shipTo = new AddressLocationInfo();
+                            reqLine.addresses.shipTo = TaxBiz.AddressLocationCopy(reqLine.addresses.shipTo) ?? new AddressLocationInfo();
                             reqLine.addresses.shipTo.locationCode = line["U_VALRABEX_STLOCATION"].ToString();
                         }
 
