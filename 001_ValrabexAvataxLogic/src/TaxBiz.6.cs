@@ -244,11 +244,10 @@ namespace Valrabex.AvataxLogic
                             Cache.cachedShipTos.Add(doc.ShipToCode, shp);
                         }
                     }
-                    // With markup enabled, an empty ShipToCode skips the cache fill above, so this
-                    // lookup uses a key that was never added and the whole call ends in the catch
-                    // as a failed result.
-                    var custShipTo = Cache.cachedShipTos[doc.ShipToCode];
-                    if (custShipTo.IsDropShip && custShipTo.State == AvataxSettings.DropShipMarkupState.Trim())
+                    // With markup enabled, an empty ShipToCode skips the cache fill above, so no
+                    // ship-to is looked up and no markup applies.
+                    var custShipTo = string.IsNullOrEmpty(doc.ShipToCode) ? null : Cache.cachedShipTos[doc.ShipToCode];
+                    if (custShipTo != null && custShipTo.IsDropShip && custShipTo.State == AvataxSettings.DropShipMarkupState.Trim())
                     {
                         dropShipTaxIncAmtMarkupPerc = AvataxSettings.DropShipMarkupPercentage;//set %markup when shiptoState = dropShipMarkupState
                     }
