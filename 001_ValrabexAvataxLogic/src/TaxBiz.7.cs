@@ -416,7 +416,7 @@ namespace Valrabex.AvataxLogic
                         // Otherwise a new row is added.
                         doc.Expenses.SetCurrentLine(0);
                         if (doc.Expenses.ExpenseCode > 0) doc.Expenses.Add();
-                        doc.Expenses.ExpenseCode = Convert.ToInt32(Cache.cachedFreights.FirstOrDefault(x => x.ExpnsCode == AvataxSettings.AvataxFreightCode).ExpnsCode);
+                        doc.Expenses.ExpenseCode = Convert.ToInt32(Cache.cachedFreights.FirstOrDefault(x => x.ExpnsCode == freightCode).ExpnsCode);
                     }
                     doc.Expenses.LineTotal = TaxResponseGetTotal(tax);
                 }
