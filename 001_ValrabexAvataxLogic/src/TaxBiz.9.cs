@@ -208,10 +208,11 @@ namespace Valrabex.AvataxLogic
 
                     if (doc.UserFields.Fields.Item("U_VALRABEX_TAXINCL").Value.ToString().ToUpper().Trim() == "Y" &&
                          doc.UserFields.Fields.Item("U_VALRABEX_REVCALC").Value.ToString().ToUpper().Trim() == "Y" &&
-                         doc.Lines.LineStatus == BoStatus.bost_Open)
+                         doc.Lines.LineStatus == BoStatus.bost_Open &&
+                         findTheseTaxLines.Count > 0)
                     {
-                        // findTheseTaxLines can be empty when no tax line matched this row, and
-                        // then fTaxLine is null here.
+                        // findTheseTaxLines can be empty when no tax line matched this row; such
+                        // rows are skipped, so fTaxLine is not null here.
                         TaxResponseLight fTaxLine = findTheseTaxLines.FirstOrDefault();
 
                         // Runs only when prices include tax and reverse calculation is flagged on
