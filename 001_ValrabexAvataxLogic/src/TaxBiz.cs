@@ -228,7 +228,7 @@ namespace Valrabex.AvataxLogic {
                     EditText docNumEt = form.Items.Item("8").Specific as EditText;
                     docNumEt.Value = docNum;
                     ComboBox ser = form.Items.Item("88").Specific as ComboBox;
-                    ser.Select(series);
+                    ser.Select(series, BoSearchKey.psk_ByValue);
                     (form.Items.Item("1").Specific as Button).Item.Click();
                 }
                 fr.SetSucceed();
