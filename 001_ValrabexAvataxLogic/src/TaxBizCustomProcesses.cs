@@ -135,20 +135,19 @@ namespace Valrabex.AvataxLogic
                     retState = "Minnesota";
                 }
 
-                // The AIS state field overrides everything, including a header match found above,
-                // and returns without scanning the lines, so feeLineNum and warehouse stay at
-                // their defaults.
+                // The AIS state field overrides everything, including a header match found above;
+                // the lines are still scanned for the fee line and the warehouse.
                 if (AvataxSettings.UseAISadd)
                 {
                     if (AvataxSettings.RetailDeliveryFeeColoradoEnabled && doc.UserFields.Fields.Item("U_AISState").Value.ToString().ToUpper() == "CO")
                     {
-                        result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
-                        return result;
+                        retVal = true;
+                        retState = "Colorado";
                     }
                     if (AvataxSettings.RetailDeliveryFeeMinnesotaEnabled && doc.UserFields.Fields.Item("U_AISState").Value.ToString().ToUpper() == "MN")
                     {
-                        result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
-                        return result;
+                        retVal = true;
+                        retState = "Minnesota";
                     }
                 }
 
@@ -257,8 +256,7 @@ namespace Valrabex.AvataxLogic
                         }
                     }
                 }
-                // Reaches here when no AIS state matched; Result is false and Value is empty if no
-                // source gave an enabled state.
+                // Result is false and Value is empty if no source gave an enabled state.
                 result.SetSucceed(new RetVal() { Result = retVal, Value = retState });
                 return result;
             }
