@@ -209,9 +209,12 @@ namespace Valrabex.AvataxLogic
                 }
                 
                 // The journal entry is posted after the document patch, so the document already
-                // carries the new tax. The result of the posting is then replaced by the success
-                // below.
-                if (AvataxSettings.JournalEntryAddOnReconcile) fr = await JournalEntryCreate(docJson, cancelInvoice, taxCalculation);
+                // carries the new tax. A failed posting is returned to the caller.
+                if (AvataxSettings.JournalEntryAddOnReconcile)
+                {
+                    fr = await JournalEntryCreate(docJson, cancelInvoice, taxCalculation);
+                    if (!fr.succeed) return fr;
+                }
 
                 fr.SetSucceed(taxCalculation);
                 return fr;
