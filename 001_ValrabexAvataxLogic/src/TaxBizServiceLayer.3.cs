@@ -425,22 +425,21 @@ namespace Valrabex.AvataxLogic
                     {
                         if (feeLine.addresses.shipTo.country == "US" && feeLine.addresses.shipTo.region != "CO")
                         {
-                            if (req.addresses.shipTo.region == "CO" && req.addresses.shipTo.country == "US")
+                            if (req.addresses.shipTo != null && req.addresses.shipTo.region == "CO" && req.addresses.shipTo.country == "US")
                                 feeLine.addresses.shipTo = req.addresses.shipTo;
                             else
-                            if (req.lines.Count(x => x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") > 0) feeLine.addresses.shipTo = req.lines.Where(x => x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US").FirstOrDefault().addresses.shipTo;
+                            if (req.lines.Count(x => x.addresses != null && x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") > 0) feeLine.addresses.shipTo = req.lines.Where(x => x.addresses != null && x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US").FirstOrDefault().addresses.shipTo;
                         }
                     }
                     else
                     {
                         // This branch checks every line for null addresses before reading the
-                        // region; the header comparison above does not check req.addresses.shipTo
-                        // for null.
+                        // region.
                         var shipToFind = req.lines.Where(x => x.addresses != null && x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US");
                         if (shipToFind.Count() > 0)
                         {
                             var shipTo = shipToFind.FirstOrDefault().addresses.shipTo;
-                            if (shipTo != null) feeLine.addresses.shipTo = req.lines.Where(x => x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US").FirstOrDefault().addresses.shipTo;
+                            if (shipTo != null) feeLine.addresses.shipTo = shipTo;
                         }
                     }
                 }
