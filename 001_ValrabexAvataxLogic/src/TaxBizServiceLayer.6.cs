@@ -40,9 +40,9 @@ namespace Valrabex.AvataxLogic
             try
             {
                 JArray addLines = line["DocumentLineAdditionalExpenses"] as JArray;
-                // Expense tax fields are compared without lowercasing, while avalaraTaxCode is
-                // lowercased, so a match here depends on the stored case.
-                int itemCount = addLines.Where(x => x["ExpenseCode"].ToString() != "0" && x["LineTotal"].ToString() != "0" && (x[taxField].ToString() == avalaraTaxCode || x[taxField].ToString() == AvataxSettings.AvataxExemptTaxCode.ToLower())).Count();
+                // Expense tax fields are lowercased like avalaraTaxCode, so a match here does not
+                // depend on the stored case.
+                int itemCount = addLines.Where(x => x["ExpenseCode"].ToString() != "0" && x["LineTotal"].ToString() != "0" && (x[taxField].ToString().ToLower() == avalaraTaxCode || x[taxField].ToString().ToLower() == AvataxSettings.AvataxExemptTaxCode.ToLower())).Count();
                 if (itemCount > 0)
                     return true;
                 else
@@ -256,7 +256,7 @@ namespace Valrabex.AvataxLogic
 
                     // The exempt tax code marks the line with a fixed exemption text, overriding
                     // the document exemption number set above.
-                    if (expense[taxField].ToString().ToLower() == AvataxSettings.AvataxExemptTaxCode.ToLower())
+                    if (expense[taxField] != null && expense[taxField].ToString().ToLower() == AvataxSettings.AvataxExemptTaxCode.ToLower())
                         reqLine.exemptionCode = "Exempt TaxCode";
 
                     string ori = expense["U_VALRABEX_ORIADDR"].ToString();
