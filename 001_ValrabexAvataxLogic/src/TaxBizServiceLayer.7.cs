@@ -104,9 +104,9 @@ namespace Valrabex.AvataxLogic
                     if (!exists)
                     {
                         JObject freight = new JObject();
-                        // A new freight always uses AvataxFreightCode, even when searchCode came
-                        // from the branch mapping.
-                        freight.Add("ExpenseCode", Convert.ToInt32(Cache.cachedFreights.FirstOrDefault(x => x.ExpnsCode == AvataxSettings.AvataxFreightCode).ExpnsCode));
+                        // A new freight uses the code in searchCode, so a later recalculation
+                        // finds it.
+                        freight.Add("ExpenseCode", Convert.ToInt32(Cache.cachedFreights.FirstOrDefault(x => x.ExpnsCode.ToLower() == searchCode).ExpnsCode));
                         freight.Add("LineTotal", TaxBiz.TaxResponseGetTotal(tax));
                         sapExpenses.Add(freight);
                     }
@@ -369,11 +369,11 @@ namespace Valrabex.AvataxLogic
                                     }
                                 }
                                 // Under tax-included reverse calculation, open freights get the
-                                // tax-exclusive amount. Unlike item lines, no sign or rounding is
-                                // applied here.
+                                // tax-exclusive amount. As on item lines the sign is corrected, but
+                                // no rounding is applied here.
                                 if (docJson["U_VALRABEX_TAXINCL"].ToString().ToUpper().Trim() == "Y" && docJson["U_VALRABEX_REVCALC"].ToString().ToUpper().Trim() == "Y" && expense["Status"].ToString() == "bost_Open")
                                 {
-                                    expense["LineTotal"] = Convert.ToDouble(taxLine.lineAmount);
+                                    expense["LineTotal"] = Convert.ToDouble(taxLine.lineAmount) * signal;
                                 }
                             }
                         }
