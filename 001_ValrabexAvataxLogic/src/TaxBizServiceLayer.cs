@@ -485,10 +485,9 @@ namespace Valrabex.AvataxLogic
                                     if (Convert.ToDouble(firstInstallment["Total"]) != docTotal)
                                         firstInstallment["Total"] = docTotal;
 
-                                    // The check reads the key "TotalFc" while the value written is
-                                    // "TotalFC". Property lookup in JObject is case-sensitive, so
-                                    // the two keys are matched separately.
-                                    if (firstInstallment["TotalFc"] != null && firstInstallment["TotalFc"].Type != JTokenType.Null)
+                                    // The check reads the same key "TotalFC" as the value written.
+                                    // Property lookup in JObject is case-sensitive.
+                                    if (firstInstallment["TotalFC"] != null && firstInstallment["TotalFC"].Type != JTokenType.Null)
                                     {
                                         if (Convert.ToDouble(firstInstallment["TotalFC"]) != docTotalFc)
                                             firstInstallment["TotalFC"] = docTotalFc;
@@ -529,11 +528,19 @@ namespace Valrabex.AvataxLogic
                         }
 
                         // The journal entry runs only when both the journalEntry argument and the
-                        // JournalEntryAddOnReconcile setting are on. Its result goes into fr,
-                        // which the SetSucceed call below then replaces.
+                        // JournalEntryAddOnReconcile setting are on. A failed result is returned
+                        // to the caller.
                         if (journalEntry)
                             if (AvataxSettings.JournalEntryAddOnReconcile)
+                            {
                                 fr = await JournalEntryCreate(docJson, cancelInvoice, taxCalculation);
+                                if (!fr.succeed)
+                                {
+                                    if (Globals.SBOApplication != null)
+                                        Globals.SBOApplication.StatusBar.SetText(fr.error, BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Error);
+                                    return fr;
+                                }
+                            }
                         if (Globals.SBOApplication != null)
                             Globals.SBOApplication.StatusBar.SetText(taxCalculation.Result, BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
                     }
