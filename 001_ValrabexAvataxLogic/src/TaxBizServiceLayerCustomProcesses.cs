@@ -165,6 +165,7 @@ namespace Valrabex.AvataxLogic
                                 var sapAddress = findDocAddress.FirstOrDefault().Addresses
                                                                .Where(x => x.AddressType == SapAddress.AddressTypeEnum.ShipTo && x.AddressName == line["ShipToCode"].ToString())
                                                                .FirstOrDefault();
+                                if (sapAddress == null) continue;
 
                                 if(AvataxSettings.RetailDeliveryFeeColoradoEnabled && sapAddress.State.ToUpper() == "CO")
                                 {
