@@ -51,8 +51,8 @@ namespace Valrabex.AvataxLogic
                 CheckBox checkFltCenterBox = (CheckBox)Globals.FreightForm.Items.Item("4").Specific;
 
                 // The checkbox state is kept so it can be restored before the window closes. It is
-                // cleared while the freight amounts are written, but on the early failure returns
-                // below it is not restored.
+                // cleared while the freight amounts are written, and on the early failure returns
+                // below it is restored before the window closes.
                 bool specificLineTaxesFlag = checkFltCenterBox.Checked;
                 if (specificLineTaxesFlag)
                     checkFltCenterBox.Checked = false;
@@ -81,8 +81,8 @@ namespace Valrabex.AvataxLogic
                         // itself (BaseEntry below 1) is used, so the tax does not land on a copied
                         // freight.
                         if (hasBaseEntries)
-                            freight = sapDoc.AdditionalExpenses.Where(x => x.ExpnsCode
-                                        == AvataxSettings.FreightByBranch.Where(z => z.BranchId == int.Parse(sapDoc.BPLId) && x.BaseEntry < 1)
+                            freight = sapDoc.AdditionalExpenses.Where(x => x.BaseEntry < 1 && x.ExpnsCode
+                                        == AvataxSettings.FreightByBranch.Where(z => z.BranchId == int.Parse(sapDoc.BPLId))
                                         .FirstOrDefault().FreightCode).FirstOrDefault();
                         else
                         {
@@ -112,12 +112,12 @@ namespace Valrabex.AvataxLogic
                                 freight = freights.FirstOrDefault();
                         }
                     }
-                    // This returns without closing the freight window, unlike the exclude-clearing
+                    // This closes the freight window before returning, like the exclude-clearing
                     // failure above.
                     if (freight == null)
                     {
                         result.SetFailed("Avatax freight code not found in the document freights: " + AvataxSettings.AvataxFreightCode);
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
                     }
 
                     // Freight.Row is used directly as the cell index in the freight matrix, so it
@@ -130,8 +130,8 @@ namespace Valrabex.AvataxLogic
                     catch (Exception)
                     {
                         Globals.SBOApplication.StatusBar.SetText("Freights are not editable, can't set the calculated Avalara tax. Calculate taxes again after updating the document", BoMessageTime.bmt_Medium, BoStatusBarMessageType.smt_Error);
-                        result.SetSucceed();
-                        return result;
+                        result.SetFailed("Freights are not editable, can't set the calculated Avalara tax. Calculate taxes again after updating the document");
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
                     }
                 }
 
@@ -149,7 +149,7 @@ namespace Valrabex.AvataxLogic
                         tax: tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
 
                     result = TaxResultSummarySetToFormAsFreight(
                         formFreightCode: AvataxSettings.FreightState,
@@ -160,7 +160,7 @@ namespace Valrabex.AvataxLogic
                         tax: tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
 
                     result = TaxResultSummarySetToFormAsFreight(
                         formFreightCode: AvataxSettings.FreightCounty,
@@ -171,7 +171,7 @@ namespace Valrabex.AvataxLogic
                         tax: tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
 
                     result = TaxResultSummarySetToFormAsFreight(
                         formFreightCode: AvataxSettings.FreightCity,
@@ -182,7 +182,7 @@ namespace Valrabex.AvataxLogic
                         tax: tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
 
                     result = TaxResultSummarySetToFormAsFreight(
                         formFreightCode: AvataxSettings.FreightSpecial,
@@ -193,7 +193,7 @@ namespace Valrabex.AvataxLogic
                         tax: tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
                 }
 
                 if (AvataxSettings.MustSaveLineInfo)
@@ -204,7 +204,7 @@ namespace Valrabex.AvataxLogic
                         tax);
 
                     if (!result.succeed)
-                        return result;
+                        return FreightFormRestoreAndClose(result, checkFltCenterBox, specificLineTaxesFlag);
                 }
 
 
@@ -230,6 +230,14 @@ namespace Valrabex.AvataxLogic
                 form.Freeze(false);
                 Globals.FreightWindowHide = false;
             }
+        }
+
+        private static FunctionResult FreightFormRestoreAndClose(FunctionResult result, CheckBox checkFltCenterBox, bool specificLineTaxesFlag)
+        {
+            checkFltCenterBox.Checked = specificLineTaxesFlag;
+            Globals.FreightForm.Freeze(false);
+            FreightFormClose(false);
+            return result;
         }
 
         /// <summary>
