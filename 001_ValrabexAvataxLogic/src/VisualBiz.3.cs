@@ -382,16 +382,25 @@ namespace Valrabex.AvataxLogic
                             Globals.FreightForm.Mode = SAPbouiCOM.BoFormMode.fm_UPDATE_MODE;
 
                 // The click or close is repeated until the form is no longer open. A form that
-                // never closes, for example after a validation failure, keeps the loop running.
+                // stays open without changing mode, for example after a validation failure, ends
+                // the loop and the method fails.
+                SAPbouiCOM.BoFormMode modeBefore;
                 do
                 {
+                    modeBefore = Globals.FreightForm.Mode;
                     //Click on OK / update button
                     if (okButtonActive && update)
                         Globals.FreightForm.Items.Item("1").Click(SAPbouiCOM.BoCellClickType.ct_Regular);
                     else
                         Globals.FreightForm.Close();
                 }
-                while (SboAppHasActiveForm(Globals.FreightForm.UniqueID));
+                while (SboAppHasActiveForm(Globals.FreightForm.UniqueID) && Globals.FreightForm.Mode != modeBefore);
+
+                if (SboAppHasActiveForm(Globals.FreightForm.UniqueID))
+                {
+                    Func.SetFailed("Freight form could not be closed.");
+                    return Func;
+                }
 
                 Func.SetSucceed();
                 return Func;
