@@ -545,7 +545,7 @@ namespace Valrabex.AvataxLogic
                     transactionRequest.type == Avalara.AvaTax.RestClient.DocumentType.SalesInvoice && cancelInvoice == true ||
                     transactionRequest.type == Avalara.AvaTax.RestClient.DocumentType.ReturnOrder && cancelInvoice == false)
                 {
-                    transactionRequest.discount = sapDoc.DiscSum * -1;
+                    transactionRequest.discount = transactionRequest.discount * -1;
                 }
 
                 //Exemption Number
@@ -657,20 +657,20 @@ namespace Valrabex.AvataxLogic
                 if (retailDeliveryFeeItems.Count() > 0)
                 {
                     var retailDeliveryFeeItem = retailDeliveryFeeItems.FirstOrDefault();
-                    // This reads addresses.shipTo on the fee line and on the document without a
-                    // null check. It relies on every line carrying a ship-to by this point.
+                    // This reads addresses.shipTo on the fee line without a null check. It relies
+                    // on the fee line carrying a ship-to by this point.
                     if (retailDeliveryFeeItem.addresses.shipTo.country == "US" && retailDeliveryFeeItem.addresses.shipTo.region != "CO")
                     {
                         //Document Destination in CO, all retadilDeliveryFeeItem must be in Co
-                        if (transactionRequest.addresses.shipTo.region == "CO" && transactionRequest.addresses.shipTo.country == "US")
+                        if (transactionRequest.addresses.shipTo != null && transactionRequest.addresses.shipTo.region == "CO" && transactionRequest.addresses.shipTo.country == "US")
                         {
                             retailDeliveryFeeItem.addresses.shipTo = transactionRequest.addresses.shipTo;
                         }
                         else
                         {
                             //Find first item wiht shipTo in CO, Co-State only
-                            if ((from x in transactionRequest.lines where x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US" select x).Count() > 0)
-                                retailDeliveryFeeItem.addresses.shipTo = (from x in transactionRequest.lines where (x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") select x).FirstOrDefault().addresses.shipTo;
+                            if ((from x in transactionRequest.lines where x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US" select x).Count() > 0)
+                                retailDeliveryFeeItem.addresses.shipTo = (from x in transactionRequest.lines where (x.addresses.shipTo != null && x.addresses.shipTo.region == "CO" && x.addresses.shipTo.country == "US") select x).FirstOrDefault().addresses.shipTo;
                         }
                     }
 
