@@ -83,10 +83,10 @@ namespace Valrabex.AvataxLogic
                             // is cached.
                             Cache.cachedWarehouses.Add(whsCode, fr.returnObject as AddressLocationInfo);
                         }
-                        tl.addresses.shipFrom = Cache.cachedWarehouses[whsCode];
+                        tl.addresses.shipFrom = TaxBiz.AddressLocationCopy(Cache.cachedWarehouses[whsCode]);
                     }
                     else
-                        tl.addresses.shipFrom = req.addresses.shipFrom;
+                        tl.addresses.shipFrom = TaxBiz.AddressLocationCopy(req.addresses.shipFrom);
 
                     if (tl.addresses.shipFrom == null)
                         tl.addresses.shipFrom = new AddressLocationInfo();
@@ -98,7 +98,7 @@ namespace Valrabex.AvataxLogic
                     if (!string.IsNullOrEmpty(line.ShipFromLocation))
                         tl.addresses.shipFrom.locationCode = line.ShipFromLocation;
                     //shipto
-                    tl.addresses.shipTo = req.addresses.shipTo;
+                    tl.addresses.shipTo = TaxBiz.AddressLocationCopy(req.addresses.shipTo);
                     //Pointoforderacceptance
                     if (AvataxSettings.VATEuropeEnabled)
                     {
@@ -208,7 +208,7 @@ namespace Valrabex.AvataxLogic
                                 // An empty shipping type is treated the same as DOCUMENT.
                                 case "":
                                 case "DOCUMENT":
-                                    tl.addresses.shipTo = req.addresses.shipTo;
+                                    tl.addresses.shipTo = TaxBiz.AddressLocationCopy(req.addresses.shipTo);
                                     if (!string.IsNullOrEmpty(sapDoc.ShipToAddress.ItemTaxCodeOverride))
                                         tl.taxCode = sapDoc.ShipToAddress.ItemTaxCodeOverride;
                                     if (AvataxSettings.DropShipMarkupEnabled)
@@ -291,7 +291,7 @@ namespace Valrabex.AvataxLogic
                                             return fr;
                                         Cache.cachedWarehouses.Add(line.WhsCode, fr.returnObject as AddressLocationInfo);
                                     }
-                                    tl.addresses.shipTo = Cache.cachedWarehouses[line.WhsCode];
+                                    tl.addresses.shipTo = TaxBiz.AddressLocationCopy(Cache.cachedWarehouses[line.WhsCode]);
                                     break;
 
                             }
