@@ -64,8 +64,9 @@ namespace Valrabex.AvataxLogic
         public static void RemoveNode(XmlDocument xml, string nodeLocalName)
         {
             XmlNodeList nodes = xml.SelectNodes(".//*[local-name()='" + nodeLocalName + "']");
-            foreach (XmlNode node in nodes)
+            for (int i = nodes.Count - 1; i >= 0; i--)
             {
+                XmlNode node = nodes[i];
                 node.ParentNode.RemoveChild(node);
             }
         }
