@@ -800,9 +800,9 @@ namespace Valrabex.ServiceLayer
                         {
                             //Procesamiento normal de respuesta
                             var content = await response.Content.ReadAsMultipartAsync();
-                            // Returns on the first part whether it succeeded or failed, so later
-                            // parts are never examined. For a change set, the whole set is that
-                            // first part.
+                            // Returns on the first part that failed; parts that succeeded are
+                            // passed over so later parts are examined. For a change set, the
+                            // whole set is that first part.
                             for (int i = 0; i < content.Contents.Count; i++)
                             {
                                 var resp = await content.Contents[i].ReadAsStringAsync();
@@ -812,7 +812,7 @@ namespace Valrabex.ServiceLayer
                                 if (resp.Contains("HTTP/1.1 201 Created") || resp.Contains("HTTP/1.1 204 No Content"))
                                 {
                                     fr.SetSucceed(resp);
-                                    return fr;
+                                    continue;
                                 }
                                 else
                                 {
@@ -855,8 +855,9 @@ namespace Valrabex.ServiceLayer
                                     return fr;
                                 }
                             }
-                            // Reached only when the multipart response has no parts.
-                            fr.SetSucceed();
+                            // Reached when every part succeeded (the result keeps the last part's
+                            // text) or when the multipart response has no parts.
+                            if (content.Contents.Count == 0) fr.SetSucceed();
                             return fr;
                         }
                         catch (IOException)
