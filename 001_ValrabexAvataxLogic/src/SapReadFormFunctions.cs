@@ -783,7 +783,7 @@ namespace Valrabex.AvataxLogic
                                 // sqlStr.
                                 sqlStr = string.Format(Globals.dbRes.GetString("ItemGetField"), AvataxSettings.ItemCodeField, Data.SqlEscape(sapDocLine.ItemCode));
                                 rs.DoQuery(sqlStr);
-                                sapDocLine.SendItemCode = ((object)rs.Fields.Item(0).Value).ToString().Trim();
+                                sapDocLine.SendItemCode = rs.Fields.Item(0).Value.ToString().Trim();
                                 break;
                         }
                     }
@@ -964,10 +964,10 @@ namespace Valrabex.AvataxLogic
                         rs.DoQuery(sqlStr);
 
                         // 20160420 - Using tax group if item UDF is empty
-                        if (string.IsNullOrEmpty((((object)rs.Fields.Item("U_VALRABEX_TAXCODE").Value).ToString()).Trim()) && !string.IsNullOrEmpty((((object)rs.Fields.Item("GroupTaxCode").Value).ToString()).Trim()))
-                            sapDocLine.AvataxTaxCode = ((((object)rs.Fields.Item("GroupTaxCode").Value).ToString()).Trim());
+                        if (string.IsNullOrEmpty((rs.Fields.Item("U_VALRABEX_TAXCODE").Value.ToString()).Trim()) && !string.IsNullOrEmpty((rs.Fields.Item("GroupTaxCode").Value.ToString()).Trim()))
+                            sapDocLine.AvataxTaxCode = ((rs.Fields.Item("GroupTaxCode").Value.ToString()).Trim());
                         else
-                            sapDocLine.AvataxTaxCode = ((((object)rs.Fields.Item("U_VALRABEX_TAXCODE").Value).ToString()).Trim());
+                            sapDocLine.AvataxTaxCode = ((rs.Fields.Item("U_VALRABEX_TAXCODE").Value.ToString()).Trim());
                     }
 
                     if (sapDoc.TaxPriceListMode == SapDocument.PriceListModeType.PriceList && sapDocLine.OverrideTaxCode == "")
@@ -977,13 +977,13 @@ namespace Valrabex.AvataxLogic
                         // In price list mode the matrix amount is replaced by list price times
                         // quantity. For example, a price of 12.50 and a quantity of 4 gives 50.00,
                         // before any discount.
-                        sapDocLine.Amount = Convert.ToDecimal((((object)rs.Fields.Item("Price").Value).ToString()).Trim()) * sapDocLine.Qty; // SAP does not calculate line total amount without discount and must be Qty x Price
+                        sapDocLine.Amount = Convert.ToDecimal((rs.Fields.Item("Price").Value.ToString()).Trim()) * sapDocLine.Qty; // SAP does not calculate line total amount without discount and must be Qty x Price
 
                         // 20160420 - Using tax group if item UDF is empty
-                        if (string.IsNullOrEmpty((((object)rs.Fields.Item("U_VALRABEX_TAXCODE").Value).ToString()).Trim()) && !string.IsNullOrEmpty((((object)rs.Fields.Item("GroupTaxCode").Value).ToString()).Trim()))
-                            sapDocLine.AvataxTaxCode = ((((object)rs.Fields.Item("GroupTaxCode").Value).ToString()).Trim());
+                        if (string.IsNullOrEmpty((rs.Fields.Item("U_VALRABEX_TAXCODE").Value.ToString()).Trim()) && !string.IsNullOrEmpty((rs.Fields.Item("GroupTaxCode").Value.ToString()).Trim()))
+                            sapDocLine.AvataxTaxCode = ((rs.Fields.Item("GroupTaxCode").Value.ToString()).Trim());
                         else
-                            sapDocLine.AvataxTaxCode = ((((object)rs.Fields.Item("U_VALRABEX_TAXCODE").Value).ToString()).Trim());
+                            sapDocLine.AvataxTaxCode = ((rs.Fields.Item("U_VALRABEX_TAXCODE").Value.ToString()).Trim());
                     }
 
                     // Grabbing some fields for MileageCalc setting
@@ -993,7 +993,7 @@ namespace Valrabex.AvataxLogic
                         rs.DoQuery(sqlStr);
                         // The value is read back by the trimmed UDF name, so the setting may carry
                         // spaces. The query itself uses the untrimmed name.
-                        sapDocLine.UDFs.Add(AvataxSettings.MileageItemUDF.Trim(), (((object)rs.Fields.Item(AvataxSettings.MileageItemUDF.Trim()).Value).ToString()).Trim());
+                        sapDocLine.UDFs.Add(AvataxSettings.MileageItemUDF.Trim(), (rs.Fields.Item(AvataxSettings.MileageItemUDF.Trim()).Value.ToString()).Trim());
                     }
 
 

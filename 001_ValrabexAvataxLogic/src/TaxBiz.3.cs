@@ -225,7 +225,7 @@ namespace Valrabex.AvataxLogic
                     if (AvataxSettings.SendCustomerCodeField && !string.IsNullOrEmpty(AvataxSettings.SendCustomerCodeFieldName))
                     {
                         if (AvataxSettings.SendCustomerCodeFieldName.StartsWith("U_") == true)
-                            fieldValue = ((object)doc.UserFields.Fields.Item(AvataxSettings.SendCustomerCodeFieldName).Value).ToString().Trim();
+                            fieldValue = doc.UserFields.Fields.Item(AvataxSettings.SendCustomerCodeFieldName).Value.ToString().Trim();
                         else
                         {
                             var value = doc.GetType().InvokeMember(AvataxSettings.SendCustomerCodeFieldName, System.Reflection.BindingFlags.GetProperty, null, doc, null);
@@ -252,7 +252,7 @@ namespace Valrabex.AvataxLogic
                     if (AvataxSettings.SendDocReference && !string.IsNullOrEmpty(AvataxSettings.SendDocReferenceField))
                     {
                         if (AvataxSettings.SendDocReferenceField.StartsWith("U_") == true)
-                            createTransactionModel.referenceCode = ((object)doc.UserFields.Fields.Item(AvataxSettings.SendDocReferenceField).Value).ToString();
+                            createTransactionModel.referenceCode = doc.UserFields.Fields.Item(AvataxSettings.SendDocReferenceField).Value.ToString();
                         else
                         {
                             var value = doc.GetType().InvokeMember(AvataxSettings.SendDocReferenceField, System.Reflection.BindingFlags.GetProperty, null, doc, null);
@@ -426,7 +426,7 @@ namespace Valrabex.AvataxLogic
                                 // The tax amount then comes from the line whose item code, or
                                 // description for service documents, matches the configured tax
                                 // item. If several lines match, the last one wins.
-                                if (((object)doc.UserFields.Fields.Item(AvataxSettings.TaxAmountOverrideCheckUDF).Value).ToString().Trim() != "")
+                                if (doc.UserFields.Fields.Item(AvataxSettings.TaxAmountOverrideCheckUDF).Value.ToString().Trim() != "")
                                     for (int O = 0; O < doc.Lines.Count; O++)
                                     {
                                         doc.Lines.SetCurrentLine(O);

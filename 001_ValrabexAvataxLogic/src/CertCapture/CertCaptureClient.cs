@@ -77,7 +77,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                     }
                     else
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                 }
                 else
@@ -106,19 +106,19 @@ namespace Valrabex.AvataxLogic.CertCapture
             {
                 FormUrlEncodedContent formContent = new FormUrlEncodedContent(new List<KeyValuePair<string, string>>
                 {
-                    new KeyValuePair<string, string>("customer_number", ((object) data["customer_number"]).ToString()),
-                    new KeyValuePair<string, string>("name", ((object) data["name"]).ToString()),
-                    new KeyValuePair<string, string>("attn_name", ((object) data["attn_name"]).ToString()),
-                    new KeyValuePair<string, string>("contact_name", ((object) data["contact_name"]).ToString()),
-                    new KeyValuePair<string, string>("address_line1", ((object) data["address_line1"]).ToString()),
-                    new KeyValuePair<string, string>("address_line2", ((object) data["address_line2"]).ToString()),
-                    new KeyValuePair<string, string>("phone_number", ((object) data["phone_number"]).ToString()),
-                    new KeyValuePair<string, string>("city", ((object) data["city"]).ToString()),
-                    new KeyValuePair<string, string>("zip", ((object) data["zip"]).ToString()),
-                    new KeyValuePair<string, string>("email_address", ((object) data["email_address"]).ToString()),
-                    new KeyValuePair<string, string>("fax_number", ((object) data["fax_number"]).ToString()),
-                    new KeyValuePair<string, string>("country", ((object) data["country"]).ToString()),
-                    new KeyValuePair<string, string>("state", ((object) data["state"]).ToString())
+                    new KeyValuePair<string, string>("customer_number", data["customer_number"].ToString()),
+                    new KeyValuePair<string, string>("name", data["name"].ToString()),
+                    new KeyValuePair<string, string>("attn_name", data["attn_name"].ToString()),
+                    new KeyValuePair<string, string>("contact_name", data["contact_name"].ToString()),
+                    new KeyValuePair<string, string>("address_line1", data["address_line1"].ToString()),
+                    new KeyValuePair<string, string>("address_line2", data["address_line2"].ToString()),
+                    new KeyValuePair<string, string>("phone_number", data["phone_number"].ToString()),
+                    new KeyValuePair<string, string>("city", data["city"].ToString()),
+                    new KeyValuePair<string, string>("zip", data["zip"].ToString()),
+                    new KeyValuePair<string, string>("email_address", data["email_address"].ToString()),
+                    new KeyValuePair<string, string>("fax_number", data["fax_number"].ToString()),
+                    new KeyValuePair<string, string>("country", data["country"].ToString()),
+                    new KeyValuePair<string, string>("state", data["state"].ToString())
                 });
 
                 string responseBody;
@@ -135,7 +135,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -187,7 +187,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -273,7 +273,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -317,7 +317,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -390,7 +390,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -508,7 +508,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        ret.SetFailed(((object)jResponse["error"]).ToString());
+                        ret.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -550,7 +550,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -591,7 +591,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -633,7 +633,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -674,7 +674,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -728,7 +728,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -782,7 +782,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
@@ -833,7 +833,7 @@ namespace Valrabex.AvataxLogic.CertCapture
                 {
                     if (jResponse.ContainsKey("error"))
                     {
-                        fr.SetFailed(((object)jResponse["error"]).ToString());
+                        fr.SetFailed(jResponse["error"].ToString());
                     }
                     else
                     {
