@@ -243,10 +243,10 @@ namespace Valrabex.AvataxLogic
                     // Lines with any other tax code, and lines that are not open ("O"), are left
                     // out. The tax code match ignores case.
                     if (docDbSrcLines.GetValue("TaxCode", i).ToLower() == AvataxSettings.AvataxTaxCode.ToLower() && docDbSrcLines.GetValue("LineStatus", i) == "O")
-                        TotalVatSum = TotalVatSum + Convert.ToDouble(docDbSrcLines.GetValue("VatSum", i));
+                        TotalVatSum = TotalVatSum + Convert.ToDouble(docDbSrcLines.GetValue("VatSum", i), CultureInfo.InvariantCulture);
                 }
 
-                double DocVatSum = Convert.ToDouble(docDbSource.GetValue("VatSum", 0));
+                double DocVatSum = Convert.ToDouble(docDbSource.GetValue("VatSum", 0), CultureInfo.InvariantCulture);
 
                 // Both values are compared as decimals, so binary rounding noise from the double
                 // sum does not cause a mismatch.
