@@ -42,9 +42,12 @@ namespace Valrabex.AvataxLogic
                 while (process.HasUnprocessedDocuments)
                 {
                     // The return value is not checked. The loop ends only when every base document
-                    // is marked Processed, so every failure path must mark at least one document,
-                    // or the loop repeats.
+                    // is marked Processed; a failure that marks none marks its header document, so
+                    // the loop does not repeat it.
+                    int unprocessed = process.BaseDocs.Count(x => !x.Processed);
                     CreateDocuments(docGenTarget, ref process);
+                    if (process.BaseDocs.Count(x => !x.Processed) == unprocessed)
+                        process.BaseDocs.First(x => !x.Processed).Processed = true;
                     process.LoopId += 1;
                 }
 
@@ -159,38 +162,23 @@ namespace Valrabex.AvataxLogic
                                 process.LabelStatus.Caption = lbl + "Setting header from base " + process.BaseDocs[a].DocType.ToString() + " " + process.BaseDocs[a].Doc.DocNum.ToString();
 
                                 if (!SetTargetHeader(targetParams, targetDoc, process.BaseDocs[a]))
-                                {
-                                    process.BaseDocs[a].Processed = true;
                                     return false;
-                                }
 
                                 if (!SetDocumentDates(targetParams, targetDoc, process.BaseDocs[a]))
-                                {
-                                    process.BaseDocs[a].Processed = true;
                                     return false;
-                                }
 
                                 if (!CopyHeader(process, targetParams, targetDoc, process.BaseDocs[a]))
-                                {
-                                    process.BaseDocs[a].Processed = true;
                                     return false;
-                                }
 
                                 if (AvataxSettings.UseAISadd)
                                 {
                                     if (!CopyAddressExtensionAIS(process.BaseDocs[a].Doc, targetDoc))
-                                    {
-                                        process.BaseDocs[a].Processed = true;
                                         return false;
-                                    }
                                 }
                                 else
                                 {
                                     if (!CopyAddressExtension(process.BaseDocs[a].Doc, targetDoc))
-                                    {
-                                        process.BaseDocs[a].Processed = true;
                                         return false;
-                                    }
                                 }
                             }
                             else

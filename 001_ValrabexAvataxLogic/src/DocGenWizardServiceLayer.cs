@@ -96,8 +96,12 @@ namespace Valrabex.AvataxLogic
                 while (process.HasUnprocessedDocuments)
                 {
                     // The result is not checked here, so ending the loop depends on failing paths
-                    // having set Processed on the rows they touched.
+                    // having set Processed on the rows they touched; a failure that touched none
+                    // marks its header row, so the loop does not repeat it.
+                    int unprocessed = process.BaseDocs.Count(x => !x.Processed);
                     await CreateDocuments(docGenTarget, process);
+                    if (process.BaseDocs.Count(x => !x.Processed) == unprocessed)
+                        process.BaseDocs.First(x => !x.Processed).Processed = true;
                     process.LoopId++;
                 }
 

@@ -452,7 +452,6 @@ namespace Valrabex.AvataxLogic
                                 !string.IsNullOrEmpty(docJson[AvataxSettings.UseAddressFromUdfUdfFlag].ToString().Trim()))
                             {
                                 reqLine.addresses.shipTo = new AddressLocationInfo();
-                                if (reqLine.addresses.shipTo != null) reqLine.addresses.shipTo = new AddressLocationInfo();
 
                                 // Each address UDF must exist on the line. The first missing one
                                 // stops the whole request with its name in the message.
