@@ -421,9 +421,9 @@ namespace Valrabex.AvataxLogic
             try
             {
                 string payload;
-                // Newer versions get a narrowed $select inside $expand. Unlike other methods, a
-                // null SBOCompany is not checked here and throws into the catch.
-                if (Globals.SBOCompany.Version > 1000160)
+                // Newer versions get a narrowed $select inside $expand; without a company object
+                // the older query is used.
+                if (Globals.SBOCompany != null && Globals.SBOCompany.Version > 1000160)
                     payload = $@"{{
                          ""QueryPath"": ""$crossjoin(BusinessPartners, BusinessPartners/BPAddresses)"",
                          ""QueryOption"": ""$expand=BusinessPartners/BPAddresses($select=AddressName,Street,ZipCode,
@@ -635,7 +635,12 @@ namespace Valrabex.AvataxLogic
                             ret.BaseLines.Add(newLine);
                     }
 
-                    docTotal += Double.Parse(line["LineTotal"].ToString());
+                    // Like freight below, a line uses its foreign-currency total when present and
+                    // non-zero, so the sum stays in the document currency.
+                    if (line["RowTotalFC"] != null && Double.Parse(line["RowTotalFC"].ToString()) != 0)
+                        docTotal += Double.Parse(line["RowTotalFC"].ToString());
+                    else
+                        docTotal += Double.Parse(line["LineTotal"].ToString());
 
                     JArray lineAdditionalExpenses = line["DocumentLineAdditionalExpenses"] as JArray;
                     if (lineAdditionalExpenses != null)
@@ -693,7 +698,7 @@ namespace Valrabex.AvataxLogic
                 foreach (var additionalExpense in (JArray)docJson["DocumentAdditionalExpenses"])
                 {
                     // Document freight uses its foreign-currency total when present and non-zero,
-                    // otherwise the local total. Item lines always use LineTotal.
+                    // otherwise the local total, as item lines do.
                     if (additionalExpense["LineTotalFC"] != null && Double.Parse(additionalExpense["LineTotalFC"].ToString()) != 0)
                         docTotal += Double.Parse(additionalExpense["LineTotalFC"].ToString());
                     else
@@ -848,10 +853,10 @@ namespace Valrabex.AvataxLogic
 
                 JObject json = JObject.Parse(fr.returnObject.ToString());
                 JArray array = json["value"] as JArray;
-                // With no matching partner, or a null FatherCard, the card code itself is
+                // With no matching partner, or a null or empty FatherCard, the card code itself is
                 // returned, so callers always get a usable code.
                 if (array.Count > 0)
-                    ret = array.First()["FatherCard"] == null ? cardCode : array.First()["FatherCard"].ToString();
+                    ret = string.IsNullOrEmpty(array.First()["FatherCard"]?.ToString()) ? cardCode : array.First()["FatherCard"].ToString();
                 else
                     ret = cardCode;
 

@@ -247,7 +247,7 @@ namespace Valrabex.AvataxLogic
                                     return false;
 
                             if (AvataxSettings.ShipViaLbsiFreightEnabled)
-                                if (!ShipViaLbsiIntegration(process.BaseDocs[a], targetDoc, process))
+                                if (!ShipViaLbsiIntegration(process.BaseDocs[a], targetDoc, process, isHeaderDocument))
                                     return false;
 
 
@@ -1881,7 +1881,7 @@ namespace Valrabex.AvataxLogic
             }
         }
 
-        private bool ShipViaLbsiIntegration(DocGenBaseDocModel docGenBaseDoc, Documents targetDoc, DocGenProcessModel process)
+        private bool ShipViaLbsiIntegration(DocGenBaseDocModel docGenBaseDoc, Documents targetDoc, DocGenProcessModel process, bool isHeaderDocument)
         {
             bool isFirst = true;
             Documents baseDoc = docGenBaseDoc.Doc;
@@ -1963,9 +1963,9 @@ namespace Valrabex.AvataxLogic
                     targetDoc.Expenses.TaxCode = AvataxSettings.AvataxTaxCode;
                 }
 
-                // Sets the amount rather than adding to it, so a later source replaces an earlier
-                // one on the same line.
-                targetDoc.Expenses.LineTotal = expenseCharge;
+                // The header document sets the amount; each later source adds its own charge to
+                // the same line.
+                targetDoc.Expenses.LineTotal = isHeaderDocument ? expenseCharge : targetDoc.Expenses.LineTotal + expenseCharge;
 
                 // Removes the rows written under this key.
                 Data.ShipViaLbsiExpenseChargeDelete(key);

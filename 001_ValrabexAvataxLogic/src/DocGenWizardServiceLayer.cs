@@ -343,7 +343,7 @@ namespace Valrabex.AvataxLogic
                                 }
                                 if (AvataxSettings.ShipViaLbsiFreightEnabled)
                                 {
-                                    fr = ShipViaLbsiIntegration(process.BaseDocs[i], targetDoc, process);
+                                    fr = ShipViaLbsiIntegration(process.BaseDocs[i], targetDoc, process, isHeaderDocument);
                                     if (!fr.succeed)
                                     {
                                         process.LabelStatus.Caption = $"Error in ShipVia Integration process. {fr.error}";
@@ -1943,7 +1943,7 @@ namespace Valrabex.AvataxLogic
         /// Adds the ShipVia LBSi freight charge for one source, only when the UI is running and the
         /// target type matches the GetFreightOn setting.
         /// </summary>
-        private FunctionResult ShipViaLbsiIntegration(DocGenBaseDocModelServiceLayer docGenBaseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process)
+        private FunctionResult ShipViaLbsiIntegration(DocGenBaseDocModelServiceLayer docGenBaseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process, bool isHeaderDocument)
         {
             FunctionResult fr = new FunctionResult();
             JObject jObj;
@@ -2013,8 +2013,9 @@ namespace Valrabex.AvataxLogic
                 var freightLines = additionalExpenses.Where(x => x["ExpenseCode"].ToString() == shipViaExpenseCharge.ExpenseCode);
                 if (freightLines.Count() > 0)
                 {
+                    // The header document sets the amount; each later source adds its own charge.
                     jObj = freightLines.FirstOrDefault() as JObject;
-                    jObj.Add("LineTotal", freightCharge);
+                    jObj["LineTotal"] = isHeaderDocument ? freightCharge : double.Parse(jObj["LineTotal"].ToString()) + freightCharge;
                 }
                 else
                 {
@@ -2022,6 +2023,11 @@ namespace Valrabex.AvataxLogic
                     jObj.Add("ExpenseCode", int.Parse(shipViaExpenseCharge.ExpenseCode));
                     jObj.Add("TaxCode", AvataxSettings.AvataxTaxCode);
                     jObj.Add("LineTotal", freightCharge);
+                    // The fields the tax request reads on every freight line, as the other added
+                    // freight lines carry them.
+                    jObj.Add("U_VALRABEX_TAXCODOVER", "");
+                    jObj.Add("U_VALRABEX_ORIADDR", "");
+                    jObj.Add("LineNum", additionalExpenses.Count > 0 ? additionalExpenses.Max(x => Convert.ToInt32(x["LineNum"])) + 1 : 0);
                     additionalExpenses.Add(jObj);
                 }
 

@@ -36,6 +36,20 @@ namespace Valrabex.Tests
             return "Server=127.0.0.1;CompanyDB=" + name + ";DbUserName=valrabex;DbPassword=valrabex";
         }
 
+        /// <summary>
+        /// The ShipVia add-on on: its fields on orders and invoices, freight on invoices, and a return
+        /// handling procedure that books a charge of 12.50 on freight 1 for each document.
+        /// </summary>
+        public static readonly string[] ShipVia =
+        {
+            "ALTER TABLE \"ORDR\" ADD \"U_LBSIFrtTrm\" varchar(10), ADD \"U_LBSIHndChg\" numeric(19,6)",
+            "ALTER TABLE \"OINV\" ADD \"U_LBSIFrtTrm\" varchar(10), ADD \"U_LBSIHndChg\" numeric(19,6)",
+            "UPDATE \"@VALRABEX_ATX_SETT\" SET \"U_LbsiShVia\" = 'Y'",
+            "INSERT INTO \"@LBSIS_PARAMS\" VALUES ('1', '1', 'Y', 'N', 'INV')",
+            "CREATE OR REPLACE PROCEDURE \"LBSIS_RETURN_HANDLING\"(p_docnum integer, p_objtype varchar, p_key integer) LANGUAGE plpgsql AS $$ BEGIN "
+                + "INSERT INTO \"@LBSIS_EXPCHG\" VALUES (p_key || '-' || p_docnum, '', p_key, '1', 12.5); END $$"
+        };
+
         public static void Psql(string db, params string[] args)
         {
             var psi = new ProcessStartInfo("psql", "-q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U valrabex -d " + db + " " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a.Replace("\"", "\\\"") + "\"")))

@@ -170,6 +170,23 @@ namespace Valrabex.Tests
             }
         }
 
+        /// <summary>The wizard's process over the orders, on a form with its result table and status label.</summary>
+        private static DocGenProcessModelServiceLayer Orders(Application app, params int[] entries)
+        {
+            string xml = "<Application><forms><action type=\"add\"><form uid=\"DocGen\"><datasources><DataTables><DataTable Uid=\"dt\"><Columns>"
+                + string.Concat(new[] { "Result", "Created", "TargetDocNo", "Message" }.Select(c => "<Column Uid=\"" + c + "\"/>"))
+                + "</Columns></DataTable></DataTables></datasources><items><action type=\"add\"><item uid=\"lbl\" type=\"8\"/></action></items></form></action></forms></Application>";
+            app.LoadBatchActions(ref xml);
+            var form = app.Forms.Item("DocGen");
+            var process = new DocGenProcessModelServiceLayer { form = form, dt = form.DataSources.DataTables.Item("dt"), LabelStatus = (StaticText)form.Items.Item("lbl").Specific, ConsolidateDefault = true };
+            process.dt.Rows.Add(entries.Length);
+            for (int i = 0; i < entries.Length; i++)
+                process.BaseDocs.Add(new DocGenBaseDocModelServiceLayer { BaseDocEntry = entries[i], DocType = "oOrders", Row = i });
+            return process;
+        }
+
+        private static DocGenTargetModel Invoice => new DocGenTargetModel { TargetDoc = SAPbobsCOM.BoObjectTypes.oInvoices, PostingDate = DateTime.Today, DocumentDate = DateTime.Today, DocDueDate = DateTime.Today };
+
         [Fact]
         public async Task L11_the_wizard_copies_two_orders_into_one_invoice_with_tax_draws_their_down_payment_commits_it_and_closes_the_orders()
         {
@@ -182,18 +199,9 @@ namespace Valrabex.Tests
                 (dp.Lines.ItemCode, dp.Lines.Quantity, dp.Lines.Price, dp.Lines.BaseType, dp.Lines.BaseEntry, dp.Lines.BaseLine) = ("I001", 1, 100, 17, first, 0);
                 Assert.Equal(0, dp.Add());
                 string payment = Globals.SBOCompany.GetNewObjectKey();
-                string xml = "<Application><forms><action type=\"add\"><form uid=\"DocGen\"><datasources><DataTables><DataTable Uid=\"dt\"><Columns>"
-                    + string.Concat(new[] { "Result", "Created", "TargetDocNo", "Message" }.Select(c => "<Column Uid=\"" + c + "\"/>"))
-                    + "</Columns></DataTable></DataTables></datasources><items><action type=\"add\"><item uid=\"lbl\" type=\"8\"/></action></items></form></action></forms></Application>";
-                app.LoadBatchActions(ref xml);
-                var form = app.Forms.Item("DocGen");
-                var process = new DocGenProcessModelServiceLayer { form = form, dt = form.DataSources.DataTables.Item("dt"), LabelStatus = (StaticText)form.Items.Item("lbl").Specific, ConsolidateDefault = true };
-                process.dt.Rows.Add(2);
-                process.BaseDocs.Add(new DocGenBaseDocModelServiceLayer { BaseDocEntry = first, DocType = "oOrders", Row = 0 });
-                process.BaseDocs.Add(new DocGenBaseDocModelServiceLayer { BaseDocEntry = second, DocType = "oOrders", Row = 1 });
-                var target = new DocGenTargetModel { TargetDoc = SAPbobsCOM.BoObjectTypes.oInvoices, PostingDate = DateTime.Today, DocumentDate = DateTime.Today, DocDueDate = DateTime.Today };
+                var process = Orders(app, first, second);
 
-                var fr = await new DocGenWizardServiceLayer().Process(target, process);
+                var fr = await new DocGenWizardServiceLayer().Process(Invoice, process);
                 Assert.True(fr.succeed, fr.error);
                 Assert.Equal("SAP Document created. Posted to Avalara", process.dt.GetValue("Message", 1));
                 Assert.Equal(53.26, Number("SELECT \"U_VALRABEX_TAXSATAX\" FROM \"OINV\""), 2);
@@ -202,6 +210,21 @@ namespace Valrabex.Tests
                 // The first order's down payment is drawn.
                 Assert.Equal(100.0, Number("SELECT \"DrawnSum\" FROM \"INV9\" WHERE \"BaseAbs\" = " + payment), 2);
                 Assert.Equal(553.26, Number("SELECT \"DocTotal\" FROM \"OINV\""), 2);
+            }
+        }
+
+        [Fact]
+        public async Task L11_the_wizard_adds_the_ShipVia_freight_of_each_merged_order()
+        {
+            var (app, server) = Start("vx_sl_l11sv", 30018, CompanyDb.ShipVia);
+            using (server)
+            {
+                Action<SAPbobsCOM.Documents> prepaid = d => d.UserFields.Fields.Item("U_LBSIFrtTrm").Value = "PPDA";
+                var process = Orders(app, AddDocument(SAPbobsCOM.BoObjectTypes.oOrders, prepaid), AddDocument(SAPbobsCOM.BoObjectTypes.oOrders, prepaid));
+
+                var fr = await new DocGenWizardServiceLayer().Process(Invoice, process);
+                Assert.True(fr.succeed, fr.error);
+                Assert.Equal(25.0, Number("SELECT SUM(\"LineTotal\") FROM \"INV3\""), 2);
             }
         }
 

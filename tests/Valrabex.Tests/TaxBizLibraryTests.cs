@@ -207,6 +207,18 @@ namespace Valrabex.Tests
         }
 
         [Fact]
+        public void L10_the_wizard_adds_the_ShipVia_freight_of_each_merged_order()
+        {
+            var app = Start("vx_lib_dgwsv", CompanyDb.ShipVia);
+            Action<Documents> prepaid = d => d.UserFields.Fields.Item("U_LBSIFrtTrm").Value = "PPDA";
+            var process = Orders(app, AddDocument(BoObjectTypes.oOrders, prepaid), AddDocument(BoObjectTypes.oOrders, prepaid));
+
+            Assert.True(new DocGenWizard().Process(Invoice(), process));
+
+            Assert.Equal(25.0, Number("SELECT SUM(\"LineTotal\") FROM \"INV3\""), 2);
+        }
+
+        [Fact]
         public void L10_the_wizard_refuses_a_line_of_quantity_zero_and_posts_nothing()
         {
             var app = Start("vx_lib_dgwz");
